@@ -39,14 +39,14 @@ namespace TRuDI.HanAdapter.Synonix
             get { return null; }
         }
 
-        public async Task<(ConnectResult Result, AdapterError Error)> Connect(string deviceId, IPEndPoint endpoint, string user, string password,
+        public async Task<(ConnectResult result, AdapterError error)> Connect(string deviceId, IPEndPoint endpoint, string user, string password,
             Dictionary<string, string> manufacturerSettings, TimeSpan timeout, CancellationToken ct, Action<ProgressInfo> progressCallback)
         {
             logger.Info("Connecting to {0} using user/password authentication", endpoint);
             return await Connect(endpoint, ct, handler => new DigestAuthMessageHandler(handler, user, password));
         }
 
-        public async Task<(ConnectResult Result, AdapterError Error)> Connect(string deviceId, IPEndPoint endpoint, byte[] pkcs12Data, string password,
+        public async Task<(ConnectResult result, AdapterError error)> Connect(string deviceId, IPEndPoint endpoint, byte[] pkcs12Data, string password,
             Dictionary<string, string> manufacturerSettings, TimeSpan timeout, CancellationToken ct, Action<ProgressInfo> progressCallback)
         {
             logger.Info("Connecting to {0} using a client certificate", endpoint);
@@ -117,7 +117,7 @@ namespace TRuDI.HanAdapter.Synonix
             return await response.Content.ReadAsStreamAsync();
         }
 
-        public async Task<(IReadOnlyList<ContractInfo> Contracts, AdapterError Error)> LoadAvailableContracts(CancellationToken ct, Action<ProgressInfo> progressCallback)
+        public async Task<(IReadOnlyList<ContractInfo> contracts, AdapterError error)> LoadAvailableContracts(CancellationToken ct, Action<ProgressInfo> progressCallback)
         {
             logger.Info("Loading available contracts");
             try
@@ -139,7 +139,7 @@ namespace TRuDI.HanAdapter.Synonix
             }
         }
 
-        public async Task<(XDocument Data, AdapterError Error)> LoadData(AdapterContext ctx, CancellationToken ct, Action<ProgressInfo> progressCallback)
+        public async Task<(XDocument doc, AdapterError error)> LoadData(AdapterContext ctx, CancellationToken ct, Action<ProgressInfo> progressCallback)
         {
             logger.Info("Loading data");
             try
@@ -154,7 +154,7 @@ namespace TRuDI.HanAdapter.Synonix
             }
         }
 
-        public async Task<(XDocument Data, AdapterError Error)> GetCurrentRegisterValues(ContractInfo contract,
+        public async Task<(XDocument doc, AdapterError error)> GetCurrentRegisterValues(ContractInfo contract,
             CancellationToken ct, Action<ProgressInfo> progressCallback)
         {
             logger.Info("Loading current register values");
