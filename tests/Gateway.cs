@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using SmgwStandIn;
+using TRuDI.HanAdapter.Interface;
+
+namespace TRuDI.Tests
+{
+    /// <summary>
+    /// Drives an adapter as the program does, against the gateway stand-in started in-process.
+    /// </summary>
+    public static class Gateway
+    {
+        public static readonly List<ProgressInfo> Progress = new List<ProgressInfo>();
+
+        public static void OnProgress(ProgressInfo info)
+        {
+            lock (Progress)
+            {
+                Progress.Add(info);
+            }
+        }
+
+        public static IPEndPoint EndPoint(GatewayStandIn standIn) => new IPEndPoint(IPAddress.Loopback, standIn.Port);
+
+        public static Task<(ConnectResult result, AdapterError error)> ConnectAsync(IHanAdapter adapter, GatewayStandIn standIn, string password = null)
+        {
+            return adapter.Connect(standIn.Data.GatewayId, EndPoint(standIn), standIn.Data.User, password ?? standIn.Data.Password,
+                new Dictionary<string, string>(), TimeSpan.FromSeconds(30), CancellationToken.None, OnProgress);
+        }
+
+        public static Task<(ConnectResult result, AdapterError error)> ConnectWithCertificateAsync(IHanAdapter adapter, GatewayStandIn standIn, string deviceId = null)
+        {
+            return adapter.Connect(deviceId ?? standIn.Data.GatewayId, EndPoint(standIn), File.ReadAllBytes(GatewayStandIn.ConsumerCertificatePath),
+                standIn.Data.CertificatePassword, new Dictionary<string, string>(), TimeSpan.FromSeconds(30), CancellationToken.None, OnProgress);
+        }
+    }
+}
