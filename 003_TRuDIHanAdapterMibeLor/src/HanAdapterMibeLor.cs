@@ -54,7 +54,7 @@ namespace TRuDI.HanAdapter.MibeLor
                 byte[] pkcs12Data = new byte[p12Stream.Length];
                 p12Stream.Read(pkcs12Data, 0, pkcs12Data.Length);
 
-                var clientCert = new Http.ClientCertificateWithKey(pkcs12Data, string.Empty);
+                var clientCert = new IVU.Http.Http.ClientCertificateWithKey(pkcs12Data, string.Empty);
 
                 var handler = new HttpClientHandler
                 {
@@ -69,7 +69,7 @@ namespace TRuDI.HanAdapter.MibeLor
                 };
 
 
-                var authMessageHandler = new RenvovelDigestAuthMessageHandler(handler, user, password);
+                var authMessageHandler = new DigestAuthMessageHandler(handler, user, password);
 
                 client = new HttpClient(authMessageHandler);
                 client.DefaultRequestHeaders.Add("Device-ID", this.deviceId);
@@ -99,7 +99,7 @@ namespace TRuDI.HanAdapter.MibeLor
                 this.deviceId = deviceId.ToUpperInvariant();
                 baseUrl = $"https://{endpoint.Address}:{endpoint.Port}/smgw/hgp";
 
-                var clientCert = new Http.ClientCertificateWithKey(pkcs12Data, password);
+                var clientCert = new IVU.Http.Http.ClientCertificateWithKey(pkcs12Data, password);
 
                 var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.None };
                 handler.ServerCertificateCustomValidationCallback += (message, cert, chain, policyErrors) =>
@@ -842,6 +842,7 @@ namespace TRuDI.HanAdapter.MibeLor
             if (convertCp1252ToUtf8)
             {
                 byte[] iso88591Bytes = contentBytes;
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 var utf8Bytes = Encoding.Convert(Encoding.GetEncoding(1252), Encoding.UTF8, iso88591Bytes);
                 decodedContent = Encoding.UTF8.GetString(utf8Bytes);
                 LogResponseContent(path, decodedContent);

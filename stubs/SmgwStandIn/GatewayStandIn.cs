@@ -34,7 +34,7 @@ namespace SmgwStandIn
             Vendor = vendor;
             Variant = variant;
             Data = DataSet.Load();
-            Certificate = CreateCertificate(Data.GatewayId);
+            (IssuerCertificate, Certificate) = CreateCertificates(Data.GatewayId);
             ConsumerCertificate = X509CertificateLoader.LoadPkcs12FromFile(ConsumerCertificatePath, Data.CertificatePassword);
         }
 
@@ -44,7 +44,9 @@ namespace SmgwStandIn
         public string Vendor { get; }
         public string Variant { get; }
         public DataSet Data { get; }
+        /// <summary>The gateway's TLS certificate, issued by IssuerCertificate; it also signs answers.</summary>
         public X509Certificate2 Certificate { get; }
+        public X509Certificate2 IssuerCertificate { get; }
         public X509Certificate2 ConsumerCertificate { get; }
         public int Port { get; private set; }
 
@@ -114,12 +116,22 @@ namespace SmgwStandIn
 
         private static string Md5(string text) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
 
-        private static X509Certificate2 CreateCertificate(string gatewayId)
+        /// <summary>A sub-CA made at start, and the gateway's certificate it issues.</summary>
+        private static (X509Certificate2 issuer, X509Certificate2 gateway) CreateCertificates(string gatewayId)
         {
+            using var issuerKey = RSA.Create(2048);
+            var issuerRequest = new CertificateRequest($"CN=SMGW Sub-CA {gatewayId}", issuerKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            issuerRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using var issuer = issuerRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-2), DateTimeOffset.Now.AddYears(2));
+
             using var key = RSA.Create(2048);
             var request = new CertificateRequest($"CN={gatewayId}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
-            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+            using var certificate = request.Create(issuer, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1), RandomNumberGenerator.GetBytes(8));
+            using var withKey = certificate.CopyWithPrivateKey(key);
+            return (X509CertificateLoader.LoadCertificate(issuer.RawData), X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pfx), null));
         }
+
+        /// <summary>Signs data with the gateway's key (RSA, SHA-256).</summary>
+        public byte[] Sign(byte[] data) => Certificate.GetRSAPrivateKey().SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }
 }

@@ -16,6 +16,8 @@ namespace SmgwStandIn
             {
                 case "Synonix":
                     return new Synonix(standIn).Handle;
+                case "MibeLor":
+                    return new MibeLor(standIn).Handle;
                 default:
                     throw new ArgumentException($"No stand-in for the vendor {standIn.Vendor}");
             }
