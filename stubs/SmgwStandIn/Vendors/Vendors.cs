@@ -18,6 +18,8 @@ namespace SmgwStandIn
                     return new Synonix(standIn).Handle;
                 case "MibeLor":
                     return new MibeLor(standIn).Handle;
+                case "Renvavio":
+                    return new Renvavio(standIn).Handle;
                 default:
                     throw new ArgumentException($"No stand-in for the vendor {standIn.Vendor}");
             }
