@@ -202,5 +202,6 @@ namespace SmgwStandIn
         public string Text { get; set; }
         public Level Level { get; set; }
         public byte Outcome { get; set; }
+        public int Code { get; set; }
     }
 }

@@ -109,9 +109,11 @@ namespace TRuDI.Models.BasicData
         Extension = 5,
     }
 
-    /// <summary>Written as its number; 0 is success.</summary>
+    /// <summary>Written as its number.</summary>
     public enum Outcome : byte
     {
+        Success = 0,
+        Failure = 1,
         PostConditionFailed = 2,
     }
 

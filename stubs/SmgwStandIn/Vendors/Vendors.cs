@@ -20,6 +20,8 @@ namespace SmgwStandIn
                     return new MibeLor(standIn).Handle;
                 case "Renvavio":
                     return new Renvavio(standIn).Handle;
+                case "PrireVik":
+                    return new PrireVik(standIn).Handle;
                 default:
                     throw new ArgumentException($"No stand-in for the vendor {standIn.Vendor}");
             }
