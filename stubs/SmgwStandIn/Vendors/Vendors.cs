@@ -22,6 +22,8 @@ namespace SmgwStandIn
                     return new Renvavio(standIn).Handle;
                 case "PrireVik":
                     return new PrireVik(standIn).Handle;
+                case "Caltetia":
+                    return new Caltetia(standIn).Handle;
                 default:
                     throw new ArgumentException($"No stand-in for the vendor {standIn.Vendor}");
             }
