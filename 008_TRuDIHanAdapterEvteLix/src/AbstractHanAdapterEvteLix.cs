@@ -220,13 +220,13 @@ namespace TRuDI.HanAdapter.EvteLix
 
         public Type ManufacturerParametersViewComponent => typeof(ManufacturerParametersEvteLixView);
 
-        public abstract Task<(IReadOnlyList<ContractInfo> result, AdapterError error)>
+        public abstract Task<(IReadOnlyList<ContractInfo> contracts, AdapterError error)>
                LoadAvailableContracts(CancellationToken ct, Action<ProgressInfo> progressCallback);
 
-        public abstract Task<(XDocument result, AdapterError error)>
+        public abstract Task<(XDocument doc, AdapterError error)>
                     LoadData(AdapterContext ctx, CancellationToken ct, Action<ProgressInfo> progressCallback);
 
-        public abstract Task<(XDocument result, AdapterError error)>
+        public abstract Task<(XDocument doc, AdapterError error)>
                     GetCurrentRegisterValues(ContractInfo contract, CancellationToken ct, Action<ProgressInfo> progressCallback);
 
 

@@ -44,7 +44,7 @@ namespace TRuDI.HanAdapter.EvteLix
         /// <summary>
         /// Certificate authentication: user is passed as null.
         /// </summary>
-        public override async Task<(ConnectResult cr, AdapterError error)> Connect(string deviceId,
+        public override async Task<(ConnectResult result, AdapterError error)> Connect(string deviceId,
             IPEndPoint endpoint,
             byte[] pkcs12Data,
             string password,
@@ -58,7 +58,7 @@ namespace TRuDI.HanAdapter.EvteLix
         /// <summary>
         /// User and password authentication: the certificate data is passed as null.
         /// </summary>
-        public override async Task<(ConnectResult cr, AdapterError error)> Connect(string deviceId,
+        public override async Task<(ConnectResult result, AdapterError error)> Connect(string deviceId,
             IPEndPoint endpoint, string user, string password,
             Dictionary<string, string> manufacturerSettings, TimeSpan timeout,
             CancellationToken ct,
@@ -264,5 +264,9 @@ namespace TRuDI.HanAdapter.EvteLix
         public override async Task<(XDocument doc, AdapterError error)> GetCurrentRegisterValues(
             ContractInfo contract, CancellationToken ct, Action<ProgressInfo> progressCallback)
             => await hanAdapterInstance.GetCurrentRegisterValues(contract, ct, progressCallback).ConfigureAwait(false);
+
+        public override async Task<(List<FirmwareVersion> result, AdapterError error)> LoadSmgwInfo(CancellationToken ct,
+            Action<ProgressInfo> progressCallback)
+            => await hanAdapterInstance.LoadSmgwInfo(ct, progressCallback).ConfigureAwait(false);
     }
 }

@@ -12,10 +12,6 @@ namespace TRuDI.HanAdapter.EvteLix
     using System.Xml.Schema;
     using System.Xml.Serialization;
     using TRuDI.HanAdapter.Interface;
-    using Http;
-    using IVU.Http.Agent;
-    using IVU.Http.Configuration;
-    using IVU.Http.Logging;
 
     #region Displayed Object Identification System (DOBIS or OBIS) 
 

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using IVU.Http.Agent;
 using Microsoft.AspNetCore.Mvc;
 using TRuDI.HanAdapter.EvteLix.JsonAdapter;
 using TRuDI.HanAdapter.EvteLix.JsonAdapter.Requests;

@@ -33,6 +33,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
     {
         ready = 0,
         running = 1,
-        archive = 2
+        archive = 2,
+        Disabled = 3
     }
 }

@@ -7,13 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using IVU.Common.Tls.Client;
 using IVU.Http;
 using IVU.Http.Headers;
 using TRuDI.HanAdapter.Interface;
-using TRuDI.HanAdapter.EvteLix.Configurations;
-using TRuDI.HanAdapter.EvteLix.HttpClient;
-using TRuDI.HanAdapter.EvteLix.Interface;
 using TRuDI.HanAdapter.EvteLix.JsonAdapter.Requests;
 using TRuDI.HanAdapter.EvteLix.JsonAdapter.SchemaClasses;
 using TRuDI.HanAdapter.EvteLix.Logging;
@@ -225,7 +221,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
 
                     res.Add(contract);
 
-                    if (usagePoint.hasOnDemandDeliveryRef && contract.TafId != TafId.DailyValue && usagePoint.tafState != cUsagePoint.eTafState.Disabled)
+                    if (usagePoint.hasOnDemandDeliveryRef && contract.TafId != TafId.DailyValue && usagePoint.tafState != eTafState.Disabled)
                     {
                         // hat onDemandDeliveryRef (Lastgang jetzt?)
                         _logger.Debug($"Generating a Taf6 for {usagePoint.usagePointId}");
