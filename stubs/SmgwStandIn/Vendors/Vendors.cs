@@ -24,6 +24,8 @@ namespace SmgwStandIn
                     return new PrireVik(standIn).Handle;
                 case "Caltetia":
                     return new Caltetia(standIn).Handle;
+                case "EvteLix":
+                    return new EvteLix(standIn).Handle;
                 default:
                     throw new ArgumentException($"No stand-in for the vendor {standIn.Vendor}");
             }
