@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace TRuDI.Models
 {
@@ -20,6 +21,47 @@ namespace TRuDI.Models
         {
             var utc = value.ToUniversalTime().AddSeconds(seconds);
             return value.Kind == DateTimeKind.Utc ? utc : DateTime.SpecifyKind(utc.ToLocalTime(), value.Kind);
+        }
+    
+        /// <summary>Local time with its UTC offset, as moment.js reads it.</summary>
+        public static string ToIso8601(this DateTime value)
+        {
+            return value.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
+        }
+
+        public static string ToFormatedString(this DateTime value)
+        {
+            return value.ToLocalTime().ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>An open end is shown empty.</summary>
+        public static string ToFormatedString(this DateTime? value)
+        {
+            return value?.ToFormatedString() ?? string.Empty;
+        }
+
+        /// <summary>The end, or now when it is open.</summary>
+        public static DateTime GetEndTimeOrNow(this DateTime? end)
+        {
+            return end ?? DateTime.Now;
+        }
+
+        /// <summary>The last full step of the given minutes at or before the time.</summary>
+        public static DateTime RoundDown(this DateTime value, int minutes)
+        {
+            var step = TimeSpan.FromMinutes(minutes).Ticks;
+            return new DateTime(value.Ticks - value.Ticks % step, value.Kind);
+        }
+
+        public static DateTime DayStart(this DateTime value)
+        {
+            return value.Date;
+        }
+
+        /// <summary>The day's last second.</summary>
+        public static DateTime DayEnd(this DateTime value)
+        {
+            return value.Date.AddDays(1).AddSeconds(-1);
         }
     }
 }

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using SmgwStandIn;
+using Xunit;
+
+namespace TRuDI.Tests.Backend
+{
+    /// <summary>The web program in-process on loopback, connected to the stand-in for Synonix.</summary>
+    public class ProgramTests
+    {
+        private static async Task<(GatewayStandIn, WebApplication, HttpClient)> StartAsync(string password = "secret")
+        {
+            var standIn = await GatewayStandIn.StartAsync("Synonix", 0);
+            var app = await TRuDI.Backend.Program.StartAsync(new[]
+            {
+                "--urls", "http://127.0.0.1:0",
+                "--Gateway:Adapter", "Synonix", "--Gateway:Address", "127.0.0.1", "--Gateway:Port", standIn.Port.ToString(),
+                "--Gateway:DeviceId", standIn.Data.GatewayId, "--Gateway:User", "consumer", "--Gateway:Password", password,
+            });
+            return (standIn, app, new HttpClient { BaseAddress = new Uri(app.Urls.First()) });
+        }
+
+        private static async Task<string> ReadoutAsync(HttpClient client, string action, Dictionary<string, string> form)
+        {
+            var response = await client.PostAsync(action, new FormUrlEncodedContent(form));
+            response.EnsureSuccessStatusCode();
+            for (var i = 0; i < 100; i++)
+            {
+                var page = await client.GetStringAsync("/Progress");
+                if (!page.Contains("id=\"progress\""))
+                {
+                    return page;
+                }
+
+                await Task.Delay(100);
+            }
+
+            throw new TimeoutException("The readout did not end.");
+        }
+
+        [Fact]
+        public async Task ContractsPage_ListsTheGatewaysContracts()
+        {
+            var (standIn, app, client) = await StartAsync();
+            await using var _ = standIn;
+            await using var __ = app;
+
+            var page = await client.GetStringAsync("/");
+
+            Assert.Contains("Messlokation DE0001234567890000000000000000001", page);
+            Assert.Contains("Messlokation DE0001234567890000000000000000002", page);
+            Assert.Contains("TAF1-E.sm", page);
+            Assert.Contains("1 EMH 00 12345678", page);
+            Assert.Contains("selectBillingPeriod(0, 0,", page);
+            Assert.Contains("01.10.2026 00:00", page);
+            Assert.Contains("'TAF6');", page);
+            Assert.Contains("02.09.2026 00:00", page);
+            Assert.Contains("startReadingTaf7(1)", page);
+            Assert.Contains("EABC0012345678", page);
+        }
+
+        [Fact]
+        public async Task StartReadout_OfABillingPeriod_ShowsTheDocumentOnTheProgressPage()
+        {
+            var (standIn, app, client) = await StartAsync();
+            await using var _ = standIn;
+            await using var __ = app;
+            await client.GetStringAsync("/");
+
+            // the second newest billing period, November
+            var page = await ReadoutAsync(client, "/Contracts/StartReadout", new Dictionary<string, string>
+            {
+                ["contractIndex"] = "0", ["billingPeriodIndex"] = "1", ["mode"] = "BP",
+                ["startTime"] = new DateTime(2026, 11, 1).ToUniversalTime().ToString("o"), ["endTime"] = new DateTime(2026, 12, 1).ToUniversalTime().ToString("o"),
+            });
+
+            Assert.Contains("id=\"document\"", page);
+            Assert.Contains($"&lt;ar:value&gt;{1200000 + 25 * 96 * 61}&lt;/ar:value&gt;", page);
+            Assert.Contains("ar:LogEntry", page);
+        }
+
+        [Fact]
+        public async Task StartReadoutTaf7_ShowsTheDocumentOnTheProgressPage()
+        {
+            var (standIn, app, client) = await StartAsync();
+            await using var _ = standIn;
+            await using var __ = app;
+
+            var page = await ReadoutAsync(client, "/Contracts/StartReadoutTaf7", new Dictionary<string, string>
+            {
+                ["contractIndex"] = "1",
+                ["startTime"] = new DateTime(2026, 11, 1).ToUniversalTime().ToString("o"), ["endTime"] = new DateTime(2026, 11, 1, 1, 0, 0).ToUniversalTime().ToString("o"),
+            });
+
+            Assert.Equal(5, page.Split("&lt;ar:IntervalReading&gt;").Length - 1);
+        }
+
+        [Fact]
+        public async Task AWrongPassword_LeavesThePageWithoutContracts()
+        {
+            var (standIn, app, client) = await StartAsync("wrong");
+            await using var _ = standIn;
+            await using var __ = app;
+
+            Assert.Contains("Keine Vertragsdaten vorhanden", await client.GetStringAsync("/Contracts"));
+        }
+    }
+}
