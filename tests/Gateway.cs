@@ -24,6 +24,16 @@ namespace TRuDI.Tests
             }
         }
 
+        /// <summary>Starts the stand-in, connects a new adapter with user and password and loads its contracts.</summary>
+        public static async Task<(GatewayStandIn, T, IReadOnlyList<ContractInfo>)> ConnectedAsync<T>(string vendor, string variant = null) where T : IHanAdapter, new()
+        {
+            var standIn = await GatewayStandIn.StartAsync(vendor, 0, variant);
+            var adapter = new T();
+            await ConnectAsync(adapter, standIn);
+            var (contracts, _) = await adapter.LoadAvailableContracts(CancellationToken.None, OnProgress);
+            return (standIn, adapter, contracts);
+        }
+
         public static IPEndPoint EndPoint(GatewayStandIn standIn) => new IPEndPoint(IPAddress.Loopback, standIn.Port);
 
         public static Task<(ConnectResult result, AdapterError error)> ConnectAsync(IHanAdapter adapter, GatewayStandIn standIn, string password = null)

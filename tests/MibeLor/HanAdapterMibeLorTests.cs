@@ -17,15 +17,6 @@ namespace TRuDI.Tests.MibeLor
     {
         private static readonly XNamespace Ar = XmlBuilder.Ar;
 
-        private static async Task<(GatewayStandIn, HanAdapterMibeLor, IReadOnlyList<ContractInfo>)> ConnectedAsync()
-        {
-            var standIn = await GatewayStandIn.StartAsync("MibeLor", 0);
-            var adapter = new HanAdapterMibeLor();
-            await Gateway.ConnectAsync(adapter, standIn);
-            var (contracts, _) = await adapter.LoadAvailableContracts(CancellationToken.None, Gateway.OnProgress);
-            return (standIn, adapter, contracts);
-        }
-
         [Fact]
         public async Task Connect_WithUserAndPassword_GivesTheCertificateAndTheSmgwFirmware()
         {
@@ -66,7 +57,7 @@ namespace TRuDI.Tests.MibeLor
         [Fact]
         public async Task LoadAvailableContracts_AddsTheTaf6ContractAfterTheTaf1()
         {
-            var (standIn, _, contracts) = await ConnectedAsync();
+            var (standIn, _, contracts) = await Gateway.ConnectedAsync<HanAdapterMibeLor>("MibeLor");
             await using var _ = standIn;
 
             Assert.Equal(new[] { TafId.Taf1, TafId.Taf6, TafId.Taf7 }, contracts.Select(c => c.TafId));
@@ -83,7 +74,7 @@ namespace TRuDI.Tests.MibeLor
         [Fact]
         public async Task LoadData_OverTwoDaysWithLog_GivesTheValuesTheDerivedValueAndTheLog()
         {
-            var (standIn, adapter, contracts) = await ConnectedAsync();
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterMibeLor>("MibeLor");
             await using var _ = standIn;
             var start = new DateTime(2026, 10, 1);
             var ctx = new AdapterContext { Contract = contracts[0], BillingPeriod = contracts[0].BillingPeriods[1], Start = start, End = start.AddDays(2), WithLogdata = true };
@@ -106,7 +97,7 @@ namespace TRuDI.Tests.MibeLor
         [Fact]
         public async Task GetCurrentRegisterValues_GivesTheRegisterNow_ThenDisconnects()
         {
-            var (standIn, adapter, contracts) = await ConnectedAsync();
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterMibeLor>("MibeLor");
             await using var _ = standIn;
 
             var (doc, error) = await adapter.GetCurrentRegisterValues(contracts[2], CancellationToken.None, Gateway.OnProgress);

@@ -17,15 +17,6 @@ namespace TRuDI.Tests.PrireVik
     {
         private static readonly XNamespace Ar = XmlBuilder.Ar;
 
-        private static async Task<(GatewayStandIn, HanAdapterPrireVik, IReadOnlyList<ContractInfo>)> ConnectedAsync()
-        {
-            var standIn = await GatewayStandIn.StartAsync("PrireVik", 0);
-            var adapter = new HanAdapterPrireVik();
-            await Gateway.ConnectAsync(adapter, standIn);
-            var (contracts, _) = await adapter.LoadAvailableContracts(CancellationToken.None, Gateway.OnProgress);
-            return (standIn, adapter, contracts);
-        }
-
         [Fact]
         public async Task Connect_WithUserAndPassword_GivesTheCertificateAndFirmware()
         {
@@ -66,7 +57,7 @@ namespace TRuDI.Tests.PrireVik
         [Fact]
         public async Task LoadAvailableContracts_GivesTaf1ItsDayValuesAndTaf7()
         {
-            var (standIn, _, contracts) = await ConnectedAsync();
+            var (standIn, _, contracts) = await Gateway.ConnectedAsync<HanAdapterPrireVik>("PrireVik");
             await using var _ = standIn;
 
             Assert.Equal(new[] { TafId.Taf1, TafId.Taf6, TafId.Taf7 }, contracts.Select(c => c.TafId));
@@ -85,7 +76,7 @@ namespace TRuDI.Tests.PrireVik
         [Fact]
         public async Task LoadData_OfATaf1BillingPeriodWithLog_GivesTheProfileTheDerivedValuesAndTheLog()
         {
-            var (standIn, adapter, contracts) = await ConnectedAsync();
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterPrireVik>("PrireVik");
             await using var _ = standIn;
             var period = contracts[0].BillingPeriods[1];
             var ctx = new AdapterContext { Contract = contracts[0], BillingPeriod = period, Start = period.Begin, End = period.End.Value, WithLogdata = true };
@@ -106,7 +97,7 @@ namespace TRuDI.Tests.PrireVik
         [Fact]
         public async Task LoadData_OfATaf7Range_GivesTheDerivedProfile()
         {
-            var (standIn, adapter, contracts) = await ConnectedAsync();
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterPrireVik>("PrireVik");
             await using var _ = standIn;
             var start = new DateTime(2026, 11, 1);
             var ctx = new AdapterContext { Contract = contracts[2], Start = start, End = start.AddHours(1) };
@@ -123,7 +114,7 @@ namespace TRuDI.Tests.PrireVik
         [Fact]
         public async Task GetCurrentRegisterValues_GivesTheRegisterSinceTheRunningPeriod_ThenDisconnects()
         {
-            var (standIn, adapter, contracts) = await ConnectedAsync();
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterPrireVik>("PrireVik");
             await using var _ = standIn;
 
             var (doc, error) = await adapter.GetCurrentRegisterValues(contracts[0], CancellationToken.None, Gateway.OnProgress);

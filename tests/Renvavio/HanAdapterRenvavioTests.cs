@@ -17,15 +17,6 @@ namespace TRuDI.Tests.Renvavio
     {
         private static readonly XNamespace Ar = XmlBuilder.Ar;
 
-        private static async Task<(GatewayStandIn, HanAdapterRenvavio, IReadOnlyList<ContractInfo>)> ConnectedAsync()
-        {
-            var standIn = await GatewayStandIn.StartAsync("Renvavio", 0);
-            var adapter = new HanAdapterRenvavio();
-            await Gateway.ConnectAsync(adapter, standIn);
-            var (contracts, _) = await adapter.LoadAvailableContracts(CancellationToken.None, Gateway.OnProgress);
-            return (standIn, adapter, contracts);
-        }
-
         [Fact]
         public async Task Connect_WithUserAndPasswordOrCertificate_GivesTheCertificateAndFirmware()
         {
@@ -55,7 +46,7 @@ namespace TRuDI.Tests.Renvavio
         [Fact]
         public async Task LoadAvailableContracts_GivesTheContractsWithTheirPeriods()
         {
-            var (standIn, _, contracts) = await ConnectedAsync();
+            var (standIn, _, contracts) = await Gateway.ConnectedAsync<HanAdapterRenvavio>("Renvavio");
             await using var _ = standIn;
 
             Assert.Equal(new[] { TafId.Taf1, TafId.Taf6, TafId.Taf7 }, contracts.Select(c => c.TafId));
@@ -68,7 +59,7 @@ namespace TRuDI.Tests.Renvavio
         [Fact]
         public async Task LoadData_IsNarrowedToTheBillingPeriod_OrTakesTheRangeWithout()
         {
-            var (standIn, adapter, contracts) = await ConnectedAsync();
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterRenvavio>("Renvavio");
             await using var _ = standIn;
             var period = contracts[0].BillingPeriods[0];
             var withPeriod = new AdapterContext { Contract = contracts[0], BillingPeriod = period, Start = period.Begin.AddDays(-5), End = period.End.Value, WithLogdata = true };
@@ -88,7 +79,7 @@ namespace TRuDI.Tests.Renvavio
         [Fact]
         public async Task GetCurrentRegisterValues_GivesTheValuesSinceTheLastBillingPeriod_ThenDisconnects()
         {
-            var (standIn, adapter, contracts) = await ConnectedAsync();
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterRenvavio>("Renvavio");
             await using var _ = standIn;
 
             var (doc, error) = await adapter.GetCurrentRegisterValues(contracts[0], CancellationToken.None, Gateway.OnProgress);
