@@ -64,7 +64,7 @@ namespace TRuDI.Tests.Backend
         }
 
         [Fact]
-        public async Task StartReadout_OfABillingPeriod_ShowsTheDocumentOnTheProgressPage()
+        public async Task StartReadout_OfABillingPeriodOrADayValue_ShowsTheDocumentOnTheProgressPage()
         {
             var (standIn, app, client) = await StartAsync();
             await using var _ = standIn;
@@ -78,9 +78,18 @@ namespace TRuDI.Tests.Backend
                 ["startTime"] = new DateTime(2026, 11, 1).ToUniversalTime().ToString("o"), ["endTime"] = new DateTime(2026, 12, 1).ToUniversalTime().ToString("o"),
             });
 
+            // the day value of December 1st; newest first, index 0 is today
+            var day = new DateTime(2026, 12, 1);
+            var dayPage = await ReadoutAsync(client, "/Contracts/StartReadout", new Dictionary<string, string>
+            {
+                ["contractIndex"] = "0", ["billingPeriodIndex"] = (DateTime.Today - day).Days.ToString(), ["mode"] = "TAF6",
+                ["startTime"] = day.ToUniversalTime().ToString("o"), ["endTime"] = day.AddDays(1).ToUniversalTime().ToString("o"),
+            });
+
             Assert.Contains("id=\"document\"", page);
             Assert.Contains($"&lt;ar:value&gt;{1200000 + 25 * 96 * 61}&lt;/ar:value&gt;", page);
             Assert.Contains("ar:LogEntry", page);
+            Assert.Contains($"&lt;ar:value&gt;{1200000 + 25 * 96 * 92}&lt;/ar:value&gt;", dayPage);
         }
 
         [Fact]
