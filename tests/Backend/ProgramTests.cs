@@ -61,6 +61,8 @@ namespace TRuDI.Tests.Backend
             Assert.Contains("02.09.2026 00:00", page);
             Assert.Contains("startReadingTaf7(1)", page);
             Assert.Contains("EABC0012345678", page);
+            // the pickers' dates in the page's scripts read as moment.js reads them, not HTML-encoded
+            Assert.DoesNotContain("&#x2B;", page);
         }
 
         [Fact]

@@ -23,10 +23,13 @@ namespace TRuDI.Models
             return value.Kind == DateTimeKind.Utc ? utc : DateTime.SpecifyKind(utc.ToLocalTime(), value.Kind);
         }
     
-        /// <summary>Local time with its UTC offset, as moment.js reads it.</summary>
+        /// <summary>
+        /// The time in UTC ("Z"), as moment.js reads it; unlike an offset with "+" it stays the same
+        /// when the page HTML-encodes it into a script.
+        /// </summary>
         public static string ToIso8601(this DateTime value)
         {
-            return value.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
+            return value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
 
         public static string ToFormatedString(this DateTime value)
