@@ -89,9 +89,9 @@ namespace TRuDI.Tests.Backend
             });
 
             Assert.Contains("id=\"document\"", page);
-            Assert.Contains($"&lt;ar:value&gt;{1200000 + 25 * 96 * 61}&lt;/ar:value&gt;", page);
+            Assert.Contains($"&lt;ar:value&gt;{standIn.Data.Value(standIn.Data.Contracts[0], new DateTime(2026, 12, 1))}&lt;/ar:value&gt;", page);
             Assert.Contains("ar:LogEntry", page);
-            Assert.Contains($"&lt;ar:value&gt;{1200000 + 25 * 96 * 92}&lt;/ar:value&gt;", dayPage);
+            Assert.Contains($"&lt;ar:value&gt;{standIn.Data.Value(standIn.Data.Contracts[0], day.AddDays(1))}&lt;/ar:value&gt;", dayPage);
         }
 
         [Fact]
@@ -104,7 +104,7 @@ namespace TRuDI.Tests.Backend
             var page = await ReadoutAsync(client, "/Contracts/StartReadoutTaf7", new Dictionary<string, string>
             {
                 ["contractIndex"] = "1",
-                ["startTime"] = new DateTime(2026, 11, 1).ToUniversalTime().ToString("o"), ["endTime"] = new DateTime(2026, 11, 1, 1, 0, 0).ToUniversalTime().ToString("o"),
+                ["startTime"] = new DateTime(2026, 11, 10).ToUniversalTime().ToString("o"), ["endTime"] = new DateTime(2026, 11, 10, 1, 0, 0).ToUniversalTime().ToString("o"),
             });
 
             Assert.Equal(5, page.Split("&lt;ar:IntervalReading&gt;").Length - 1);

@@ -80,7 +80,7 @@ namespace TRuDI.Tests.Caltetia
             Assert.True(((BillingPeriodCaltetia)taf1.BillingPeriods.Last()).Running);
 
             Assert.Null(dataError);
-            Assert.Equal(new[] { 1200000L + 25 * 96 * 30, 1200000L + 25 * 96 * 61 }, doc.Descendants(Ar + "IntervalReading").Select(r => (long)r.Element(Ar + "value")));
+            Assert.Equal(new[] { standIn.Data.Value(standIn.Data.Contracts[0], period.Begin), standIn.Data.Value(standIn.Data.Contracts[0], period.End.Value) }, doc.Descendants(Ar + "IntervalReading").Select(r => (long)r.Element(Ar + "value")));
             Assert.Equal(31 * 3, doc.Descendants(Ar + "LogEntry").Count());
             Assert.NotNull(doc.Descendants(Ar + "tafProfile").Single());
 

@@ -75,8 +75,8 @@ namespace TRuDI.Tests.EvteLix
             Assert.Null(dataError);
             var readings = doc.Descendants(Ar + "MeterReading").ToList();
             Assert.Equal(2, readings.Count);
-            Assert.Equal(31 * 96 + 1, readings[0].Descendants(Ar + "IntervalReading").Count());
-            Assert.Equal(new[] { 1200000L + 25 * 96 * 30, 1200000L + 25 * 96 * 61 }, readings[1].Descendants(Ar + "value").Select(v => (long)v));
+            Assert.Equal(DataSet.CaptureTimes(period.Begin, period.End.Value).Count(), readings[0].Descendants(Ar + "IntervalReading").Count());
+            Assert.Equal(new[] { standIn.Data.Value(standIn.Data.Contracts[0], period.Begin), standIn.Data.Value(standIn.Data.Contracts[0], period.End.Value) }, readings[1].Descendants(Ar + "value").Select(v => (long)v));
             Assert.Equal(31 * 3, doc.Descendants(Ar + "LogEntry").Count());
             Assert.Equal("consumer-01.sm", (string)doc.Descendants(Ar + "customerId").Single());
 
@@ -92,7 +92,7 @@ namespace TRuDI.Tests.EvteLix
             await Gateway.ConnectAsync(adapter, standIn);
 
             var (contracts, contractsError) = await adapter.LoadAvailableContracts(CancellationToken.None, Gateway.OnProgress);
-            var start = new DateTime(2026, 11, 1);
+            var start = new DateTime(2026, 11, 10);
             var ctx = new AdapterContext { Contract = contracts[1], Start = start, End = start.AddDays(2), WithLogdata = true };
             var (doc, dataError) = await adapter.LoadData(ctx, CancellationToken.None, Gateway.OnProgress);
             var (current, currentError) = await adapter.GetCurrentRegisterValues(contracts[0], CancellationToken.None, Gateway.OnProgress);

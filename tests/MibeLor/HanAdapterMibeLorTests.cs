@@ -86,8 +86,8 @@ namespace TRuDI.Tests.MibeLor
             Assert.Equal(2, readings.Count);
             Assert.Equal(2 * 96 + 1, readings[0].Descendants(Ar + "IntervalReading").Count());
             Assert.Equal("0100010800FF", (string)readings[0].Descendants(Ar + "obisCode").Single());
-            // the last accounting value in the range: October 1st, 30 days after September 1st
-            Assert.Equal(1200000L + 25 * 96 * 30, (long)readings[1].Descendants(Ar + "value").Single());
+            // the last accounting value in the range: October 1st
+            Assert.Equal(standIn.Data.Value(standIn.Data.Contracts[0], start), (long)readings[1].Descendants(Ar + "value").Single());
             var log = doc.Descendants(Ar + "LogEntry").ToList();
             Assert.Equal(2 * 3, log.Count);
             Assert.Contains(log, l => (string)l.Descendants(Ar + "text").Single() == "Zählerstand gelesen");

@@ -86,9 +86,9 @@ namespace TRuDI.Tests.PrireVik
             Assert.Null(error);
             var readings = doc.Descendants(Ar + "MeterReading").ToList();
             Assert.Equal(2, readings.Count);
-            // 31 days of October with 96 values each, and the value at November 1st: several pages.
-            Assert.Equal(31 * 96 + 1, readings[0].Descendants(Ar + "IntervalReading").Count());
-            Assert.Equal(1200000L + 25 * 96 * 61, (long)readings[1].Descendants(Ar + "value").Single());
+            // every quarter hour of October and the value at November 1st: several pages
+            Assert.Equal(DataSet.CaptureTimes(period.Begin, period.End.Value).Count(), readings[0].Descendants(Ar + "IntervalReading").Count());
+            Assert.Equal(standIn.Data.Value(standIn.Data.Contracts[0], period.End.Value), (long)readings[1].Descendants(Ar + "value").Single());
             Assert.Equal(31 * 3, doc.Descendants(Ar + "LogEntry").Count());
             Assert.Equal("Zählerstand gelesen", (string)doc.Descendants(Ar + "LogEntry").ElementAt(1).Descendants(Ar + "text").Single());
             Assert.Equal(3, doc.Descendants(Ar + "Certificate").Count());
@@ -99,7 +99,7 @@ namespace TRuDI.Tests.PrireVik
         {
             var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterPrireVik>("PrireVik");
             await using var _ = standIn;
-            var start = new DateTime(2026, 11, 1);
+            var start = new DateTime(2026, 11, 10);
             var ctx = new AdapterContext { Contract = contracts[2], Start = start, End = start.AddHours(1) };
 
             var (doc, error) = await adapter.LoadData(ctx, CancellationToken.None, Gateway.OnProgress);

@@ -63,7 +63,7 @@ namespace TRuDI.Tests.Renvavio
             await using var _ = standIn;
             var period = contracts[0].BillingPeriods[0];
             var withPeriod = new AdapterContext { Contract = contracts[0], BillingPeriod = period, Start = period.Begin.AddDays(-5), End = period.End.Value, WithLogdata = true };
-            var start = new DateTime(2026, 11, 1);
+            var start = new DateTime(2026, 11, 10);
             var withoutPeriod = new AdapterContext { Contract = contracts[2], Start = start, End = start.AddHours(1) };
 
             var (periodDoc, error) = await adapter.LoadData(withPeriod, CancellationToken.None, Gateway.OnProgress);

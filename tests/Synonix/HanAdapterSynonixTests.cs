@@ -87,8 +87,7 @@ namespace TRuDI.Tests.Synonix
 
             Assert.Null(error);
             var values = withLog.Descendants(Ar + "IntervalReading").Select(r => (long)r.Element(Ar + "value")).ToList();
-            // 30 days of 96 quarter hours, 25 Wh each, after the 30 days of September.
-            Assert.Equal(new[] { 1200000L + 25 * 96 * 30, 1200000L + 25 * 96 * 61 }, values);
+            Assert.Equal(new[] { standIn.Data.Value(standIn.Data.Contracts[0], period.Begin), standIn.Data.Value(standIn.Data.Contracts[0], period.End.Value) }, values);
             Assert.Equal(31 * 3, withLog.Descendants(Ar + "LogEntry").Count());
             Assert.Empty(withoutLog.Descendants(Ar + "LogEntry"));
             Assert.Equal("TAF1-E.sm", (string)withoutLog.Descendants(Ar + "tariffName").Single());

@@ -6,11 +6,13 @@ namespace TRuDI.Models
     public static class DateTimeExtensions
     {
         /// <summary>
-        /// Local time with its UTC offset, escaped for a query string ("+" would read as a space).
+        /// Local time with its UTC offset, escaped for a query string ("+" would read as a space);
+        /// a time of unspecified kind counts as local.
         /// </summary>
         public static string ToIso8601Local(this DateTime value)
         {
-            return Uri.EscapeDataString(value.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:sszzz"));
+            var local = value.Kind == DateTimeKind.Utc ? value.ToLocalTime() : value;
+            return Uri.EscapeDataString(local.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture));
         }
 
         /// <summary>

@@ -227,8 +227,8 @@ namespace SmgwStandIn
             {
                 var from = Time(query["q.fromtime"]);
                 var to = Time(query["q.totime"]) < now ? Time(query["q.totime"]) : now;
-                var first = Math.Max(0, (long)Math.Ceiling((from - contract.Begin) / period));
-                var last = (long)Math.Floor((to - contract.Begin) / period);
+                var first = Math.Max(0, (long)Math.Ceiling((from.ToUniversalTime() - contract.Begin.ToUniversalTime()) / period));
+                var last = (long)Math.Floor((to.ToUniversalTime() - contract.Begin.ToUniversalTime()) / period);
                 return Range(first, Math.Max(0, last - first + 1));
             }
 
