@@ -20,14 +20,14 @@ namespace TRuDI.Backend
     public static class Program
     {
         /// <summary>The adapters the setting Gateway:Adapter names.</summary>
-        public static readonly Dictionary<string, Func<IHanAdapter>> Adapters = new Dictionary<string, Func<IHanAdapter>>
+        public static readonly Dictionary<string, Type> Adapters = new Dictionary<string, Type>
         {
-            ["Synonix"] = () => new HanAdapter.Synonix.HanAdapterSynonix(),
-            ["MibeLor"] = () => new HanAdapter.MibeLor.HanAdapterMibeLor(),
-            ["Renvavio"] = () => new HanAdapter.Renvavio.HanAdapterRenvavio(),
-            ["PrireVik"] = () => new HanAdapter.PrireVik.HanAdapterPrireVik(),
-            ["Caltetia"] = () => new HanAdapter.Caltetia.HanAdapterCaltetia(),
-            ["EvteLix"] = () => new HanAdapter.EvteLix.HanAdapterEvteLix(),
+            ["Synonix"] = typeof(HanAdapter.Synonix.HanAdapterSynonix),
+            ["MibeLor"] = typeof(HanAdapter.MibeLor.HanAdapterMibeLor),
+            ["Renvavio"] = typeof(HanAdapter.Renvavio.HanAdapterRenvavio),
+            ["PrireVik"] = typeof(HanAdapter.PrireVik.HanAdapterPrireVik),
+            ["Caltetia"] = typeof(HanAdapter.Caltetia.HanAdapterCaltetia),
+            ["EvteLix"] = typeof(HanAdapter.EvteLix.HanAdapterEvteLix),
         };
 
         public static async Task Main(string[] args)
@@ -45,9 +45,9 @@ namespace TRuDI.Backend
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(Program).Assembly.GetName().Name });
             var mvc = builder.Services.AddControllersWithViews();
-            foreach (var create in Adapters.Values)
+            foreach (var adapter in Adapters.Values)
             {
-                mvc.AddApplicationPart(create().GetType().Assembly);
+                mvc.AddApplicationPart(adapter.Assembly);
             }
 
             var state = new ApplicationState();
@@ -70,7 +70,7 @@ namespace TRuDI.Backend
         private static async Task ConnectAsync(ApplicationState state, IConfiguration gateway)
         {
             state.DeviceId = gateway["DeviceId"];
-            state.Adapter = Adapters[gateway["Adapter"]]();
+            state.Adapter = (IHanAdapter)Activator.CreateInstance(Adapters[gateway["Adapter"]]);
             var endpoint = new IPEndPoint(IPAddress.Parse(gateway["Address"]), int.Parse(gateway["Port"]));
             void Progress(ProgressInfo info) => Console.WriteLine($"{info.Progress,4} % {info.Message}");
 
