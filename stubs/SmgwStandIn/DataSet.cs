@@ -40,11 +40,14 @@ namespace SmgwStandIn
 
         public MeterData Meter(string id) => Meters.First(m => m.Id == id);
 
-        /// <summary>Monthly billing periods from the contract's begin; the last one still runs.</summary>
+        /// <summary>
+        /// A TAF-1's monthly billing periods from the contract's begin, the last one still
+        /// running; other contracts have none.
+        /// </summary>
         public static List<BillingPeriod> BillingPeriods(ContractData contract, DateTime now)
         {
             var periods = new List<BillingPeriod>();
-            for (var begin = contract.Begin; begin < now; begin = begin.AddMonths(1))
+            for (var begin = contract.Begin; begin < now && contract.TafId == (int)TafId.Taf1; begin = begin.AddMonths(1))
             {
                 periods.Add(new BillingPeriod { Begin = begin, End = begin.AddMonths(1) < now ? begin.AddMonths(1) : (DateTime?)null });
             }
@@ -52,11 +55,11 @@ namespace SmgwStandIn
             return periods;
         }
 
-        /// <summary>One day value period a day, from the contract's begin up to today.</summary>
+        /// <summary>A TAF-1's day value periods, one a day from the contract's begin up to today; other contracts have none.</summary>
         public static List<BillingPeriod> DayPeriods(ContractData contract, DateTime now)
         {
             var days = new List<BillingPeriod>();
-            for (var day = contract.Begin; day < now; day = day.AddDays(1))
+            for (var day = contract.Begin; day < now && contract.TafId == (int)TafId.Taf1; day = day.AddDays(1))
             {
                 days.Add(new BillingPeriod { Begin = day, End = day.AddDays(1) < now ? day.AddDays(1) : (DateTime?)null });
             }
@@ -112,15 +115,23 @@ namespace SmgwStandIn
             }
         }
 
+        /// <summary>The last capture time at or before now.</summary>
+        public static DateTime LastCaptureTime(DateTime now) => CaptureTimes(now - CapturePeriod, now).Last();
+
         /// <summary>
-        /// The readout document of a contract for the range: a TAF-7 gets its register every
-        /// capture period, the others the register at the range's start and end.
+        /// The times a readout of the range reads the register at: a TAF-7 every capture period up
+        /// to now, the others the range's start and end.
         /// </summary>
+        public static List<DateTime> ReadoutTimes(ContractData contract, DateTime from, DateTime to, DateTime now)
+        {
+            return contract.TafId == (int)TafId.Taf7 ? CaptureTimes(from, to < now ? to : now).ToList() : new List<DateTime> { from, to };
+        }
+
+        /// <summary>The readout document of a contract for the range, with the log when asked.</summary>
         public XDocument Readout(ContractData contract, DateTime from, DateTime to, bool withLog, byte[] tlsCertificate)
         {
-            var times = contract.TafId == (int)TafId.Taf7 ? CaptureTimes(from, to).ToList() : new List<DateTime> { from, to };
             var builder = Builder(contract, tlsCertificate);
-            builder.MeterReadings.Add(Reading(contract, times));
+            builder.MeterReadings.Add(Reading(contract, ReadoutTimes(contract, from, to, DateTime.Now)));
             if (withLog)
             {
                 builder.LogList = Log(from, to).ToList();

@@ -96,14 +96,13 @@ namespace SmgwStandIn
                         Value("billingperiod", 1), Value("captureperiod", (int)DataSet.CapturePeriod.TotalSeconds), Value("maxstorage", 400), Value("profile", "P" + (idx + 1)),
                         new XElement("pre", new XAttribute("id", "tafcms"), Convert.ToBase64String(Cms(
                             $"<taf:profile xmlns:taf=\"urn:k461-dke-de:taf-1\" xmlns:ext=\"urn:k461-dke-de:extension-1\"><ext:logical_name>{Data.GatewayId}.{contract.TafName}</ext:logical_name></taf:profile>"))),
-                        Table("billingperiods", contract.TafId == (int)TafId.Taf7 ? new object[0][] : BillingPeriods(contract, now)));
+                        Table("billingperiods", BillingPeriods(contract, now)));
                 case "showReadings" when contract != null:
                     var from = DateTimeOffset.Parse(form["from"], CultureInfo.InvariantCulture).LocalDateTime;
                     var to = DateTimeOffset.Parse(form["to"], CultureInfo.InvariantCulture).LocalDateTime;
-                    var times = form["taf"] == ((int)TafId.Taf7).ToString() ? DataSet.CaptureTimes(from, to < now ? to : now) : new[] { from, to };
-                    return Page(Readings(contract, times));
+                    return Page(Readings(contract, DataSet.ReadoutTimes(contract, from, to, now)));
                 case "showCurrent" when contract != null:
-                    return Page(Readings(contract, new[] { DataSet.CaptureTimes(now.AddMinutes(-15), now).Last() }));
+                    return Page(Readings(contract, new[] { DataSet.LastCaptureTime(now) }));
                 case "showLog":
                     var log = Data.Log(DateTimeOffset.Parse(form["from"], CultureInfo.InvariantCulture).LocalDateTime, DateTimeOffset.Parse(form["to"], CultureInfo.InvariantCulture).LocalDateTime);
                     return Page(Table("log", log.Select(e => new object[]

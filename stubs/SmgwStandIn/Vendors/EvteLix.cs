@@ -112,7 +112,7 @@ namespace SmgwStandIn
                                 ["delivery-id"] = Data.SupplierId,
                                 ["start-time"] = Utc(c.Begin),
                                 ["meter"] = new JsonArray(new JsonObject { ["meter-id"] = c.Meter }),
-                                ["billing-Periods"] = new JsonArray(BillingPeriods(c, now).Select(p => (JsonNode)new JsonObject
+                                ["billing-Periods"] = new JsonArray(DataSet.BillingPeriods(c, now).Select(p => (JsonNode)new JsonObject
                                 {
                                     ["start-time"] = Utc(p.Begin),
                                     ["end-time"] = p.End == null ? null : Utc(p.End.Value),
@@ -187,7 +187,7 @@ namespace SmgwStandIn
                     times = DataSet.DayPeriods(contract, now).Select(p => p.Begin);
                     break;
                 case "calculated":
-                    times = new[] { DataSet.CaptureTimes(now.AddMinutes(-15), now).Last() };
+                    times = new[] { DataSet.LastCaptureTime(now) };
                     break;
                 default:
                     times = DataSet.CaptureTimes(from, to < now ? to : now);
@@ -234,7 +234,7 @@ namespace SmgwStandIn
                             new XElement(Con + "invoicingPartyId", Data.SupplierId),
                             new XElement(Con + "start", Utc(c.Begin)),
                             new XElement(Con + "meterId", c.Meter),
-                            BillingPeriods(c, now).Select(p => new XElement(Con + "BillingPeriod",
+                            DataSet.BillingPeriods(c, now).Select(p => new XElement(Con + "BillingPeriod",
                                 new XElement(Con + "start", Utc(p.Begin)), p.End == null ? null : new XElement(Con + "end", Utc(p.End.Value))))))));
                 case "data":
                     var contract = Data.Contract(query["usagepoint"]);
@@ -243,7 +243,7 @@ namespace SmgwStandIn
                     var builder = Data.Builder(contract, standIn.Certificate.RawData);
                     if (query["readings"] == "true")
                     {
-                        builder.MeterReadings.Add(Data.Reading(contract, contract.TafId == (int)TafId.Taf7 ? DataSet.CaptureTimes(from, to < now ? to : now).ToList() : new List<DateTime> { from, to }));
+                        builder.MeterReadings.Add(Data.Reading(contract, DataSet.ReadoutTimes(contract, from, to, now)));
                     }
 
                     if (query["log"] == "true")
@@ -255,16 +255,11 @@ namespace SmgwStandIn
                 case "lastreading":
                     var current = Data.Contract(query["usagepoint"]);
                     var currentBuilder = Data.Builder(current, standIn.Certificate.RawData);
-                    currentBuilder.MeterReadings.Add(Data.Reading(current, new[] { DataSet.CaptureTimes(now.AddMinutes(-15), now).Last() }));
+                    currentBuilder.MeterReadings.Add(Data.Reading(current, new[] { DataSet.LastCaptureTime(now) }));
                     return currentBuilder.GenerateXmlDocument();
                 default:
                     return null;
             }
-        }
-
-        private static List<BillingPeriod> BillingPeriods(ContractData contract, DateTime now)
-        {
-            return contract.TafId == (int)TafId.Taf1 ? DataSet.BillingPeriods(contract, now) : new List<BillingPeriod>();
         }
 
         private string Obis(ContractData contract) => Data.Meter(contract.Meter).Obis.ToLowerInvariant();

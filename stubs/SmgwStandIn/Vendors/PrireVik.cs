@@ -203,7 +203,7 @@ namespace SmgwStandIn
                 case RegisterObject + "/4":
                     return Value("double-long-unsigned", 0);
                 case RegisterObject + "/5":
-                    return Value("octet-string", HexDate(DataSet.CaptureTimes(now.AddMinutes(-15), now).Last()));
+                    return Value("octet-string", HexDate(DataSet.LastCaptureTime(now)));
                 case ProfileObject + "/5":
                     return Value("double-long-unsigned", (int)DataSet.CapturePeriod.TotalSeconds);
                 case ProfileObject + "/9":

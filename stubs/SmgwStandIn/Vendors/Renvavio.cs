@@ -69,7 +69,7 @@ namespace SmgwStandIn
         private IEnumerable<object> Contracts(ContractData contract)
         {
             var now = DateTime.Now;
-            yield return Contract(contract, contract.TafId, contract.TafId == (int)TafId.Taf1 ? DataSet.BillingPeriods(contract, now) : new List<BillingPeriod>());
+            yield return Contract(contract, contract.TafId, DataSet.BillingPeriods(contract, now));
             if (contract.TafId == (int)TafId.Taf1)
             {
                 yield return Contract(contract, (int)TafId.Taf6, DataSet.DayPeriods(contract, now));

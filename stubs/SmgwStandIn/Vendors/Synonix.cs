@@ -63,7 +63,7 @@ namespace SmgwStandIn
         /// <summary>The contract, and for a TAF-1 also its TAF-6 contract with the day values.</summary>
         private XElement[] ContractElements(ContractData contract)
         {
-            var element = ContractElement(contract, contract.TafId, contract.TafId == (int)TafId.Taf1 ? DataSet.BillingPeriods(contract, DateTime.Now) : null);
+            var element = ContractElement(contract, contract.TafId, DataSet.BillingPeriods(contract, DateTime.Now));
             return contract.TafId == (int)TafId.Taf1
                 ? new[] { element, ContractElement(contract, (int)TafId.Taf6, DataSet.DayPeriods(contract, DateTime.Now)) }
                 : new[] { element };
@@ -80,7 +80,7 @@ namespace SmgwStandIn
                 new XElement("SupplierId", Data.SupplierId),
                 new XElement("Begin", XmlConvert.ToString(contract.Begin, XmlDateTimeSerializationMode.RoundtripKind)),
                 new XElement("Meters", new XElement("string", contract.Meter)),
-                periods == null ? null : new XElement("BillingPeriods", periods.Select(p => new XElement("BillingPeriod",
+                new XElement("BillingPeriods", periods.Select(p => new XElement("BillingPeriod",
                     new XElement("Begin", XmlConvert.ToString(p.Begin, XmlDateTimeSerializationMode.RoundtripKind)),
                     p.End == null ? null : new XElement("End", XmlConvert.ToString(p.End.Value, XmlDateTimeSerializationMode.RoundtripKind))))));
         }
