@@ -14,14 +14,9 @@ namespace TRuDI.Tests
     /// </summary>
     public static class Gateway
     {
-        public static readonly List<ProgressInfo> Progress = new List<ProgressInfo>();
-
+        /// <summary>The progress callback; the tests don't look at the reports.</summary>
         public static void OnProgress(ProgressInfo info)
         {
-            lock (Progress)
-            {
-                Progress.Add(info);
-            }
         }
 
         /// <summary>Starts the stand-in, connects a new adapter with user and password and loads its contracts.</summary>
