@@ -9,16 +9,16 @@ using Xunit;
 
 namespace TRuDI.Tests.Backend
 {
-    /// <summary>The web program in-process on loopback, connected to the stand-in for Synonix.</summary>
+    /// <summary>The web program in-process on loopback, connected to the stand-in for a vendor, Synonix unless named.</summary>
     public class ProgramTests
     {
-        private static async Task<(GatewayStandIn, WebApplication, HttpClient)> StartAsync(string password = "secret")
+        private static async Task<(GatewayStandIn, WebApplication, HttpClient)> StartAsync(string password = "secret", string vendor = "Synonix")
         {
-            var standIn = await GatewayStandIn.StartAsync("Synonix", 0);
+            var standIn = await GatewayStandIn.StartAsync(vendor, 0);
             var app = await TRuDI.Backend.Program.StartAsync(new[]
             {
                 "--urls", "http://127.0.0.1:0",
-                "--Gateway:Adapter", "Synonix", "--Gateway:Address", "127.0.0.1", "--Gateway:Port", standIn.Port.ToString(),
+                "--Gateway:Adapter", vendor, "--Gateway:Address", "127.0.0.1", "--Gateway:Port", standIn.Port.ToString(),
                 "--Gateway:DeviceId", standIn.Data.GatewayId, "--Gateway:User", "consumer", "--Gateway:Password", password,
             });
             return (standIn, app, new HttpClient { BaseAddress = new Uri(app.Urls.First()) });
@@ -63,6 +63,17 @@ namespace TRuDI.Tests.Backend
             Assert.Contains("EABC0012345678", page);
             // the pickers' dates in the page's scripts read as moment.js reads them, not HTML-encoded
             Assert.DoesNotContain("&#x2B;", page);
+            Assert.DoesNotContain("manufacturer-parameters", page);
+        }
+
+        [Fact]
+        public async Task ContractsPage_ShowsTheAdaptersManufacturerParameters()
+        {
+            var (standIn, app, client) = await StartAsync(vendor: "EvteLix");
+            await using var _ = standIn;
+            await using var __ = app;
+
+            Assert.Contains("Keine herstellerspezifischen Einstellungen.", await client.GetStringAsync("/Contracts"));
         }
 
         [Fact]
