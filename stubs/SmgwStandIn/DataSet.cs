@@ -44,27 +44,20 @@ namespace SmgwStandIn
         /// A TAF-1's monthly billing periods from the contract's begin, the last one still
         /// running; other contracts have none.
         /// </summary>
-        public static List<BillingPeriod> BillingPeriods(ContractData contract, DateTime now)
+        public static List<BillingPeriod> BillingPeriods(ContractData contract, DateTime now) => Periods(contract, now, begin => begin.AddMonths(1));
+
+        /// <summary>A TAF-1's day value periods, one a day from the contract's begin up to today; other contracts have none.</summary>
+        public static List<BillingPeriod> DayPeriods(ContractData contract, DateTime now) => Periods(contract, now, day => day.AddDays(1));
+
+        private static List<BillingPeriod> Periods(ContractData contract, DateTime now, Func<DateTime, DateTime> next)
         {
             var periods = new List<BillingPeriod>();
-            for (var begin = contract.Begin; begin < now && contract.TafId == (int)TafId.Taf1; begin = begin.AddMonths(1))
+            for (var begin = contract.Begin; begin < now && contract.TafId == (int)TafId.Taf1; begin = next(begin))
             {
-                periods.Add(new BillingPeriod { Begin = begin, End = begin.AddMonths(1) < now ? begin.AddMonths(1) : (DateTime?)null });
+                periods.Add(new BillingPeriod { Begin = begin, End = next(begin) < now ? next(begin) : (DateTime?)null });
             }
 
             return periods;
-        }
-
-        /// <summary>A TAF-1's day value periods, one a day from the contract's begin up to today; other contracts have none.</summary>
-        public static List<BillingPeriod> DayPeriods(ContractData contract, DateTime now)
-        {
-            var days = new List<BillingPeriod>();
-            for (var day = contract.Begin; day < now && contract.TafId == (int)TafId.Taf1; day = day.AddDays(1))
-            {
-                days.Add(new BillingPeriod { Begin = day, End = day.AddDays(1) < now ? day.AddDays(1) : (DateTime?)null });
-            }
-
-            return days;
         }
 
         /// <summary>The register rises by the meter's step every capture period from the contract's begin.</summary>
