@@ -289,6 +289,7 @@ namespace TRuDI.HanAdapter.Caltetia
             }).ToList();
         }
 
-        private static string Iso(DateTime time) => time.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
+        /// <summary>The time with its offset; a time of unspecified kind counts as local.</summary>
+        private static string Iso(DateTime time) => new DateTimeOffset(time).ToLocalTime().ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
     }
 }
