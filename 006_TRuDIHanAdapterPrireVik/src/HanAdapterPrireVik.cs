@@ -553,7 +553,7 @@ public class HanAdapterPrireVik : IHanAdapter
         {
             cancellationToken.ThrowIfCancellationRequested();
             var readCount = meterReadings.FirstOrDefault()?.IntervalBlocks?.FirstOrDefault()?.IntervalReadings?.Count ?? 0;
-            progressCallback(new ProgressInfo(progress + readCount / omlAttributes.EntriesRequested,
+            progressCallback(new ProgressInfo(progress + readCount / Math.Max(omlAttributes.EntriesRequested, 1),
                 $"{readCount} von {omlAttributes.EntriesRequested} Messwerten gelesen"));
 
             var radioCommandString = await SendWithRetry(
@@ -665,7 +665,7 @@ public class HanAdapterPrireVik : IHanAdapter
             do
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                progressCallback(new ProgressInfo(progress + loadProgress*(intervalList.IntervalReadings.Count / meterAttributes.EntriesRequested),
+                progressCallback(new ProgressInfo(progress + loadProgress*(intervalList.IntervalReadings.Count / Math.Max(meterAttributes.EntriesRequested, 1)),
                     $"{intervalList.IntervalReadings.Count} von {meterAttributes.EntriesRequested} Messwerten für Register {obisId} gelesen"));
 
                 var meterReadingString = await SendWithRetry(
@@ -737,7 +737,9 @@ public class HanAdapterPrireVik : IHanAdapter
                 }
             }
 
-            meterReadings.Add(meterReading);
+            // a register without values in the range gives no reading
+            if (meterReading.IntervalBlocks.Count > 0)
+                meterReadings.Add(meterReading);
             progress += loadProgress;
         }
 
@@ -751,6 +753,8 @@ public class HanAdapterPrireVik : IHanAdapter
         try
         {
             progressCallback(new ProgressInfo(0, "Aktuelle Registerwerte werden abgerufen"));
+
+            cancellationToken = ct;
 
             var xmlBuilder = new XmlBuilder
             {
@@ -1079,6 +1083,12 @@ public class HanAdapterPrireVik : IHanAdapter
                 if (response.StatusCode.Equals(HttpStatusCode.Unauthorized))
                 {
                     i -= 1;
+                    if (pkcs12Data != null)
+                    {
+                        await this.Reconnect();
+                        continue;
+                    }
+
                     var handler = new HttpClientHandler();
                     handler.AutomaticDecompression = System.Net.DecompressionMethods.GZip |
                                               System.Net.DecompressionMethods.Deflate;

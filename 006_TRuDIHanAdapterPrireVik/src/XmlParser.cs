@@ -202,9 +202,9 @@ namespace TRuDI.HanAdapter.PrireVik
                 ProfileBufferValue profileBasicBuffer = new ProfileBufferValue();
                 var children = structEl.Elements().ToArray();
                 // children[9] is the sixth field of the first measurement group. That field is the
-                // signature structure only when signatures are present, so a structure needs at
-                // least 10 children for this test.
-                var includeSignature = children[9].Name.LocalName == "structure";
+                // signature structure only when signatures are present; a structure of fewer than
+                // 10 children holds one measurement without signature.
+                var includeSignature = children.Length > 9 && children[9].Name.LocalName == "structure";
                 // For example, 22 children with signatures give (22 - 4) / 6 = 3 measurements, and
                 // 19 children without signatures give (19 - 4) / 5 = 3.
                 var measurementCount = (children.Length - 4) / (includeSignature ? 6 : 5);
@@ -801,7 +801,7 @@ namespace TRuDI.HanAdapter.PrireVik
 
         /// <summary>
         /// The layout is year (2 bytes), month, day, one skipped byte, hour, minute, second, and
-        /// then further bytes. The timezone is read from byte 10 only when 12 bytes are present.
+        /// then further bytes. The timezone is read from bytes 9 and 10 only when 12 bytes are present.
         /// All-zero 4- or 5-byte values mean "no date" and return null.
         /// </summary>
         public static DateTime? HexToDate(string hexString)
@@ -896,13 +896,14 @@ namespace TRuDI.HanAdapter.PrireVik
 
             if (dateArray.Length == 12)
             {
-                timezone = dateArray[10];
+                timezone = (short)(dateArray[9] << 8 | dateArray[10]);
             }
             try
             {
-                // Byte 10 is applied as an offset in minutes (0 to 255) and then converted to
-                // local time. A value of 0 keeps the fields as local time.
-                if (timezone > 0)
+                // Bytes 9 and 10, a signed 16-bit deviation, are applied as an offset in minutes
+                // and then converted to local time. A value of 0 or 0x8000 (not specified) keeps
+                // the fields as local time.
+                if (timezone != 0 && timezone != short.MinValue)
                 {
                     var timestamp = new DateTimeOffset(year, month, day, hour, minute, second, TimeSpan.FromMinutes(timezone));
                     return timestamp.LocalDateTime;

@@ -112,6 +112,20 @@ namespace TRuDI.Tests.PrireVik
         }
 
         [Fact]
+        public async Task LoadData_OfARangeWithoutValues_GivesNoData()
+        {
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterPrireVik>("PrireVik");
+            await using var _ = standIn;
+            // before the contracts begin
+            var period = new BillingPeriod { Begin = new DateTime(2026, 8, 1), End = new DateTime(2026, 8, 2) };
+
+            var (_, taf1Error) = await adapter.LoadData(new AdapterContext { Contract = contracts[0], BillingPeriod = period, Start = period.Begin, End = period.End.Value }, CancellationToken.None, Gateway.OnProgress);
+            var (_, taf7Error) = await adapter.LoadData(new AdapterContext { Contract = contracts[2], Start = period.Begin, End = period.End.Value }, CancellationToken.None, Gateway.OnProgress);
+
+            Assert.Equal((ErrorType.NoData, ErrorType.NoData), (taf1Error?.Type, taf7Error?.Type));
+        }
+
+        [Fact]
         public async Task GetCurrentRegisterValues_GivesTheRegisterSinceTheRunningPeriod_ThenDisconnects()
         {
             var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterPrireVik>("PrireVik");

@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Linq;
 using TRuDI.HanAdapter.PrireVik;
 using TRuDI.HanAdapter.PrireVik.Model;
 using TRuDI.Models.BasicData;
@@ -22,12 +23,15 @@ namespace TRuDI.Tests.PrireVik
             Assert.Equal(new DateTime(year, month, day, hour, minute, 0, DateTimeKind.Local), XmlParser.HexToDate(hex));
         }
 
-        [Fact]
-        public void HexToDate_AppliesTheTimezoneByteAsMinutesOffset()
+        [Theory]
+        [InlineData("07EA030FFF0C000000003C00", 60)]
+        [InlineData("07EA030FFF0C000000FFC400", -60)]
+        [InlineData("07EA030FFF0C000000012C00", 300)]
+        public void HexToDate_AppliesTheDeviationAsMinutesOffset(string hex, int minutes)
         {
-            var date = XmlParser.HexToDate("07EA030FFF0C000000003C00");
+            var date = XmlParser.HexToDate(hex);
 
-            Assert.Equal(new DateTimeOffset(2026, 3, 15, 12, 0, 0, TimeSpan.FromMinutes(60)).LocalDateTime, date);
+            Assert.Equal(new DateTimeOffset(2026, 3, 15, 12, 0, 0, TimeSpan.FromMinutes(minutes)).LocalDateTime, date);
         }
 
         [Theory]
@@ -86,6 +90,16 @@ namespace TRuDI.Tests.PrireVik
             Assert.Equal(new DateTime(1970, 1, 2, 0, 0, 0, DateTimeKind.Utc), entries[0].LogEvent.Timestamp.ToUniversalTime());
             Assert.Equal((Outcome.PostConditionFailed, Level.Error), (entries[1].LogEvent.Outcome.Value, entries[1].LogEvent.Level.Value));
             Assert.Contains("999", entries[1].LogEvent.Text);
+        }
+
+        [Fact]
+        public void DerivedProfileBuffer_ReadsAnEntryOfOneMeasurementWithoutSignature()
+        {
+            var buffer = XmlParser.ParseDerivedProfileBuffer(XDocument.Parse(
+                "<array><structure><double-long-unsigned>1</double-long-unsigned><double-long-unsigned>86400</double-long-unsigned><octet-string>07EA030F</octet-string><unsigned>0</unsigned>" +
+                "<octet-string>0100010800FF</octet-string><long64-unsigned>42</long64-unsigned><structure><integer>0</integer><enum>30</enum></structure><unsigned>0</unsigned><octet-string>07EA030F</octet-string></structure></array>"));
+
+            Assert.Equal(42L, Assert.Single(buffer["0100010800FF"]).RegisterValue);
         }
 
         [Theory]
