@@ -307,19 +307,19 @@ namespace AspNetCore
 
 
                         BeginContext(5223, 120, true);
-                        WriteLiteral("                            <script type=\"text/javascript\">\n                                selectedBillingPeriods.push(");
+                        WriteLiteral("                            <script type=\"text/javascript\">\n                                selectedBillingPeriods[");
                         EndContext();
                         BeginContext(5344, 13, false);
                                                       Write(contractIndex);
                         EndContext();
                         BeginContext(5357, 19, true);
-                        WriteLiteral(", { BillingPeriod: ");
+                        WriteLiteral("] = { BillingPeriod: ");
                         EndContext();
                         BeginContext(5377, 18, false);
                                                                                       Write(billingPeriodIdx);
                         EndContext();
                         BeginContext(5395, 55, true);
-                        WriteLiteral(", Mode: \"BP\" });\n                            </script>\n");
+                        WriteLiteral(", Mode: \"BP\" };\n                            </script>\n");
                         EndContext();
                         BeginContext(5451, 72, true);
                         WriteLiteral("                            <div role=\"tabpanel\" class=\"tab-pane active\"");
@@ -447,19 +447,19 @@ namespace AspNetCore
 
 
                         BeginContext(7925, 120, true);
-                        WriteLiteral("                            <script type=\"text/javascript\">\n                                selectedBillingPeriods.push(");
+                        WriteLiteral("                            <script type=\"text/javascript\">\n                                selectedBillingPeriods[");
                         EndContext();
                         BeginContext(8046, 13, false);
                                                       Write(contractIndex);
                         EndContext();
                         BeginContext(8059, 19, true);
-                        WriteLiteral(", { BillingPeriod: ");
+                        WriteLiteral("] = { BillingPeriod: ");
                         EndContext();
                         BeginContext(8079, 18, false);
                                                                                       Write(dayValueIdx);
                         EndContext();
                         BeginContext(8097, 57, true);
-                        WriteLiteral(", Mode: \"TAF6\" });\n                            </script>\n");
+                        WriteLiteral(", Mode: \"TAF6\" };\n                            </script>\n");
                         EndContext();
                         BeginContext(8155, 65, true);
                         WriteLiteral("                            <div role=\"tabpanel\" class=\"tab-pane\"");

@@ -58,6 +58,8 @@ namespace TRuDI.Tests.Backend
             Assert.Contains("selectBillingPeriod(0, 0,", page);
             Assert.Contains("01.10.2026 00:00", page);
             Assert.Contains("'TAF6');", page);
+            // the default selection of each list, kept at the contract's index
+            Assert.Contains("selectedBillingPeriods[0] = { BillingPeriod: 0, Mode: \"TAF6\" };", page);
             Assert.Contains("02.09.2026 00:00", page);
             Assert.Contains("startReadingTaf7(1)", page);
             Assert.Contains("EABC0012345678", page);
