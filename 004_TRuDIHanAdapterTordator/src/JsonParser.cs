@@ -80,8 +80,11 @@ namespace TRuDI.HanAdapter.Tordator
                 foreach (var jsonObject in asArray)
                 {
                     // Each object is turned back into text and parsed again; a reading that fails
-                    // to parse comes back as null, and the next line then throws.
+                    // to parse comes back as null and is left out.
                     var reading = ParseTordatorMeterReading(jsonObject.ToString());
+                    if (reading == null)
+                        continue;
+
                     reading.DerivedValues = derivedValues;
                     meterReadings.Add(reading);
                 }

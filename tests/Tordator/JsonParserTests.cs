@@ -125,9 +125,12 @@ namespace TRuDI.Tests.Tordator
         }
 
         [Fact]
-        public void GetReadings_ThrowsWhenAReadingDoesNotParse()
+        public void GetReadings_LeavesOutAReadingThatDoesNotParse_AndKeepsTheOthers()
         {
-            Assert.ThrowsAny<Exception>(() => JsonParser.GetReadings(Json("[{\"status\":{}}]"), false));
+            var readings = JsonParser.GetReadings(Json(
+                "[{\"0100010800ff\":null},{\"timestamp_nom\":\"no date\"},{\"0100010800ff\":\"2 Wh\"}]"), false);
+
+            Assert.Equal(2m, Assert.Single(readings).Values["0100010800ff"].Value);
         }
     }
 }
