@@ -463,12 +463,12 @@ namespace TRuDI.HanAdapter.MibeLor
                         // Sammle die Messdaten für den Zeitraum für dieses Register
                         var intervalBlock = new IntervalBlock();
                         intervalBlock.IntervalReadings = XmlParser.GetIntervalReadings(tlDoc, regname).ToList();
+                        intervalBlock.IntervalReadings.Sort((a, b) => DateTime.Compare(a.TargetTime ?? a.CaptureTime, b.TargetTime ?? b.CaptureTime));
                         intervalBlock.Interval = new Interval
                         {
                             Start = ctx.Start,
                             Duration = (uint)(intervalBlock.IntervalReadings.Last().TimePeriod.Start.ToUniversalTime() - ctx.Start.ToUniversalTime()).TotalSeconds
                         };
-                        intervalBlock.IntervalReadings.Sort((a, b) => DateTime.Compare(a.TargetTime ?? a.CaptureTime, b.TargetTime ?? b.CaptureTime));
                         intervalBlock.IntervalReadings = intervalBlock.IntervalReadings.TakeLast(1).ToList();
 
                         mr.IntervalBlocks = new List<IntervalBlock> {intervalBlock};
