@@ -485,7 +485,7 @@ namespace TRuDI.HanAdapter.EvteLix
                 userId = url;
                 userId = userId.Replace(_basePoc, "").Substring(1);
                 // userId-Substring muss noch alles nach "/" abgeschnitten werden
-                int pos = userId.LastIndexOf('/');
+                int pos = userId.IndexOf('/');
                 if (pos > 0)
                 {
                     userId = userId.Remove(pos);

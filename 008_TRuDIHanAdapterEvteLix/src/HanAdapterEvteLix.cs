@@ -32,13 +32,12 @@ namespace TRuDI.HanAdapter.EvteLix
         }
 
         /// <summary>
-        /// The finalizer waits at most the milliseconds component of _defaultTimeOut for Stop to
-        /// finish.
+        /// The finalizer waits at most _defaultTimeOut for Stop to finish.
         /// </summary>
         ~HanAdapterEvteLix()
         {
             // try to shutdown gracefully first
-            Stop().Wait(_defaultTimeOut.Milliseconds);
+            Stop().Wait((int)_defaultTimeOut.TotalMilliseconds);
         }
 
         /// <summary>

@@ -118,9 +118,9 @@ namespace TRuDI.HanAdapter.EvteLix
 
     public cObisCode(string strObisCode)
     {
-      // Not anchored, so the first match anywhere in the string is used; A and B accept one digit
-      // only, and C to F values above 255 make Convert.ToByte throw OverflowException.
-      var r = new Regex(@"([0-9])\-([0-9]):([0-9]{1,3})\.([0-9]{1,3})\.([0-9]{1,3})\*([0-9]{1,3})");
+      // Not anchored, so the first match anywhere in the string is used; values above 255 make
+      // Convert.ToByte throw OverflowException.
+      var r = new Regex(@"([0-9]{1,3})\-([0-9]{1,3}):([0-9]{1,3})\.([0-9]{1,3})\.([0-9]{1,3})\*([0-9]{1,3})");
       var m = r.Match(strObisCode);
       if (m.Success && m.Groups.Count == 7)
       {
@@ -246,10 +246,10 @@ namespace TRuDI.HanAdapter.EvteLix
     public bool IsEqualTo(cObisCode c1)
     {
       // Equality compares the hex strings, so two codes are equal exactly when all six groups
-      // match; a null argument throws NullReferenceException.
-      var other = c1.ToHexString();
+      // match; a null argument is unequal.
+      var other = c1?.ToHexString();
       var hash = ToHexString();
-      return other.Equals(hash);
+      return hash.Equals(other);
     }
 
     /// <summary>
@@ -298,9 +298,8 @@ namespace TRuDI.HanAdapter.EvteLix
     /// <returns>true wenn gleich</returns>
     public override bool Equals(object obj)
     {
-      // The cast throws InvalidCastException for an object of another type instead of returning
-      // false.
-      return IsEqualTo((cObisCode) obj);
+      // An object of another type is unequal.
+      return IsEqualTo(obj as cObisCode);
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -82,6 +83,42 @@ namespace TRuDI.Tests.EvteLix
 
             Assert.Null(currentError);
             Assert.Single(current.Descendants(Ar + "IntervalReading"));
+        }
+
+        [Fact]
+        public async Task Json_CurrentValues_OfAnImportIndependentContract_ReadTheCalculatedRegistersOnce()
+        {
+            await using var standIn = await GatewayStandIn.StartAsync("EvteLix", 0, "json");
+            standIn.Data.Contracts[0].TafId = (int)TafId.Import_independent;
+            var adapter = new HanAdapterEvteLix();
+            await Gateway.ConnectAsync(adapter, standIn);
+
+            var (contracts, _) = await adapter.LoadAvailableContracts(CancellationToken.None, Gateway.OnProgress);
+            var (current, error) = await adapter.GetCurrentRegisterValues(contracts[0], CancellationToken.None, Gateway.OnProgress);
+
+            Assert.Null(error);
+            Assert.Single(current.Descendants(Ar + "IntervalReading"));
+        }
+
+        [Fact]
+        public async Task Xml_LoadData_FailsWhenTheGatewayFailsTheValuesOrALogDay()
+        {
+            var (standIn, adapter, contracts) = await Gateway.ConnectedAsync<HanAdapterEvteLix>("EvteLix", "getdata");
+            await using var _ = standIn;
+            var start = new DateTime(2026, 11, 10);
+            var ctx = new AdapterContext { Contract = contracts[1], Start = start, End = start.AddDays(2), WithLogdata = true };
+
+            // the gateway knows no meter: it fails the values and answers the log
+            var meters = standIn.Data.Meters;
+            standIn.Data.Meters = new List<MeterData>();
+            var (valuesDoc, valuesError) = await adapter.LoadData(ctx, CancellationToken.None, Gateway.OnProgress);
+            // it knows no log events: it answers the values and fails the log
+            standIn.Data.Meters = meters;
+            standIn.Data.LogEvents = null;
+            var (logDoc, logError) = await adapter.LoadData(ctx, CancellationToken.None, Gateway.OnProgress);
+
+            Assert.Equal((null, ErrorType.Other), (valuesDoc, valuesError?.Type));
+            Assert.Equal((null, ErrorType.Other), (logDoc, logError?.Type));
         }
 
         [Fact]

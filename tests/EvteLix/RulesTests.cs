@@ -20,6 +20,7 @@ namespace TRuDI.Tests.EvteLix
         [InlineData("1-0:1.8.0*255", "0100010800ff")]
         [InlineData("x 7-0:3.0.0*255 y", "0700030000ff")]
         [InlineData("0100020800ff", "0100020800ff")]
+        [InlineData("10-12:1.8.0*255", "0a0c010800ff")]
         public void ObisCode_ReadsTheDottedAndTheLowercaseHexForm(string code, string hex)
         {
             var obis = new cObisCode(code);
@@ -35,6 +36,16 @@ namespace TRuDI.Tests.EvteLix
         public void ObisCode_RefusesOtherForms(string code)
         {
             Assert.Throws<ArgumentException>(() => new cObisCode(code));
+        }
+
+        [Fact]
+        public void ObisCode_IsUnequalToNullAndToOtherTypes()
+        {
+            var obis = new cObisCode("1-0:1.8.0*255");
+
+            Assert.False(obis.Equals((object)null));
+            Assert.False(obis.Equals((cObisCode)null));
+            Assert.False(obis.Equals("0100010800ff"));
         }
 
         [Fact]

@@ -356,7 +356,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                     decimal valueProgress = myProgress.rangeFrom;
 
                     List<cDatabaseInfo> dbs = GetDatabasesForReadout(ctx, currentData, databases);
-                    if (currentData && ctx.Contract.TafId == TafId.Import_independent)
+                    if (currentData && ctx.Contract.TafId == TafId.Import_independent && !dbs.Exists(x => x?.databaseType == eDatabaseType.calculated))
                     {
                         dbs.Add(databases.Find(x => x.databaseType == eDatabaseType.calculated));
                     }
@@ -887,7 +887,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                                 else
                                 {
                                     // Wenn DBReadingInfo = null
-                                    break;
+                                    continue;
                                 }
                             }
 

@@ -219,11 +219,12 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                         WithLogdata = false
                     };
 
-                    // A single pass; if DoReadOut fails, meterList stays null and InsertLogEntries
-                    // falls back to building the document from the log data alone.
+                    // A single pass; if DoReadOut fails, the whole load fails, as a failed log day
+                    // does below.
+                    (XDocument, AdapterError) connectAdapter = (null, null);
                     for (int rep = 0; rep < 1; ++rep)
                     {
-                        var connectAdapter = await Task<(XDocument, AdapterError)>.Run(() => { return DoReadOut(ctxMeterValues, ct); });
+                        connectAdapter = await Task<(XDocument, AdapterError)>.Run(() => { return DoReadOut(ctxMeterValues, ct); });
 
                         if ( null == connectAdapter.Item2)
                         {
@@ -231,6 +232,9 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                             break;
                         }
                     }
+
+                    if (connectAdapter.Item2 != null)
+                        throw new Exception(connectAdapter.Item2.Message);
                 }
 
                 progressInfo.Progress = 20;
@@ -457,10 +461,10 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                     break;
             }
 
-            // A failed or empty readout returns an empty list with no error, so one bad day is
-            // skipped silently rather than aborting the whole log read.
+            // A failed readout returns its error, which aborts the whole log read; an empty one
+            // returns an empty list.
             if (null != connectAdapter.Item2 || null == connectAdapter.Item1)
-                return (logs, adapterError);
+                return (logs, connectAdapter.Item2);
 
             var nodeTime = connectAdapter.Item1.XPathSelectElements("//ar:LogEntry", ns);
             int count = nodeTime.Count();
@@ -511,7 +515,7 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                 logs.AddRange(resultResponse.Item1);
             }
 
-            return (logs, adapterError);
+            return (logs, resultResponse.Item2);
         }
 
         /// <summary>
