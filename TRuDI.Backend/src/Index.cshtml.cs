@@ -53,7 +53,7 @@ namespace AspNetCore
             // runs while the page is parsed and writes into it straight away.
             WriteLiteral("\n<script type=\"text/javascript\">\n    var selectedBillingPeriods = [];\n</script>\n\n");
             EndContext();
-     foreach (var cnt in StateService.Contracts)
+     foreach (var entry in StateService.Contracts)
     {
         // Reset for every contract, so a missing field disables only that contract's read button.
         var hasErrors = false;
@@ -62,14 +62,14 @@ namespace AspNetCore
             WriteLiteral("    <div class=\"panel panel-primary\">\n\n");
             EndContext();
          // A blank or whitespace-only id counts as missing, the same as null.
-         if (!string.IsNullOrWhiteSpace(cnt.Contract.MeteringPointId))
+         if (!string.IsNullOrWhiteSpace(entry.Contract.MeteringPointId))
         {
 
             BeginContext(501, 52, true);
             WriteLiteral("            <div class=\"panel-heading\">Messlokation ");
             EndContext();
             BeginContext(554, 28, false);
-                                               Write(cnt.Contract.MeteringPointId);
+                                               Write(entry.Contract.MeteringPointId);
             EndContext();
             BeginContext(582, 7, true);
             WriteLiteral("</div>\n");
@@ -87,14 +87,14 @@ namespace AspNetCore
             BeginContext(754, 137, true);
             WriteLiteral("        <div class=\"panel-body\">\n\n            <table class=\"table\">\n\n                <tr>\n                    <th>Tarifbezeichnung</th>\n\n");
             EndContext();
-                     if (!string.IsNullOrWhiteSpace(cnt.Contract.TafName))
+                     if (!string.IsNullOrWhiteSpace(entry.Contract.TafName))
                     {
 
             BeginContext(988, 28, true);
             WriteLiteral("                        <td>");
             EndContext();
             BeginContext(1017, 20, false);
-                       Write(cnt.Contract.TafName);
+                       Write(entry.Contract.TafName);
             EndContext();
             BeginContext(1037, 6, true);
             WriteLiteral("</td>\n");
@@ -113,20 +113,20 @@ namespace AspNetCore
             WriteLiteral("                </tr>\n\n                <tr>\n                    <th>Energieart</th>\n                    <td>");
             EndContext();
             BeginContext(1396, 24, false);
-                   Write(cnt.Contract.GetMedium());
+                   Write(entry.Contract.GetMedium());
             EndContext();
             BeginContext(1420, 123, true);
             WriteLiteral("</td>\n                </tr>\n\n                <tr>\n                    <th>Tarifanwendungsfall</th>\n                    <td>");
             EndContext();
             BeginContext(1544, 38, false);
-                   Write(cnt.Contract.TafId.TafToFriendlyName());
+                   Write(entry.Contract.TafId.TafToFriendlyName());
             EndContext();
             BeginContext(1582, 29, true);
             WriteLiteral("</td>\n                </tr>\n\n");
             EndContext();
                  // Description is optional. Unlike the other fields, a missing one adds no error
                  // and its row is simply left out.
-                 if (!string.IsNullOrWhiteSpace(cnt.Contract.Description))
+                 if (!string.IsNullOrWhiteSpace(entry.Contract.Description))
                 {
 
 
@@ -134,7 +134,7 @@ namespace AspNetCore
             WriteLiteral("                    <tr>\n                        <th>Beschreibung</th>\n                        <td>");
             EndContext();
             BeginContext(1804, 24, false);
-                       Write(cnt.Contract.Description);
+                       Write(entry.Contract.Description);
             EndContext();
             BeginContext(1828, 32, true);
             WriteLiteral("</td>\n                    </tr>\n");
@@ -144,7 +144,7 @@ namespace AspNetCore
             BeginContext(1878, 66, true);
             WriteLiteral("\n                <tr>\n                    <th>ID des Kunden</th>\n\n");
             EndContext();
-                     if (!string.IsNullOrWhiteSpace(cnt.Contract.ConsumerId))
+                     if (!string.IsNullOrWhiteSpace(entry.Contract.ConsumerId))
                     {
 
 
@@ -152,7 +152,7 @@ namespace AspNetCore
             WriteLiteral("                        <td>");
             EndContext();
             BeginContext(2073, 23, false);
-                       Write(cnt.Contract.ConsumerId);
+                       Write(entry.Contract.ConsumerId);
             EndContext();
             BeginContext(2096, 6, true);
             WriteLiteral("</td>\n");
@@ -170,7 +170,7 @@ namespace AspNetCore
             BeginContext(2346, 98, true);
             WriteLiteral("                </tr>\n\n                <tr>\n                    <th>ID des Rechnungsstellers</th>\n");
             EndContext();
-                     if (!string.IsNullOrWhiteSpace(cnt.Contract.SupplierId))
+                     if (!string.IsNullOrWhiteSpace(entry.Contract.SupplierId))
                     {
 
 
@@ -178,7 +178,7 @@ namespace AspNetCore
             WriteLiteral("                        <td>");
             EndContext();
             BeginContext(2573, 23, false);
-                       Write(cnt.Contract.SupplierId);
+                       Write(entry.Contract.SupplierId);
             EndContext();
             BeginContext(2596, 6, true);
             WriteLiteral("</td>\n");
@@ -197,19 +197,19 @@ namespace AspNetCore
             WriteLiteral("                </tr>\n\n                <tr>\n                    <th>Vertragsbeginn</th>\n                    <td>");
             EndContext();
             BeginContext(2959, 37, false);
-                   Write(cnt.Contract.Begin.ToFormatedString());
+                   Write(entry.Contract.Begin.ToFormatedString());
             EndContext();
             BeginContext(2996, 116, true);
             WriteLiteral("</td>\n                </tr>\n\n                <tr>\n                    <th>Vertragsende</th>\n                    <td>");
             EndContext();
             BeginContext(3113, 35, false);
-                   Write(cnt.Contract.End.ToFormatedString());
+                   Write(entry.Contract.End.ToFormatedString());
             EndContext();
             BeginContext(3148, 133, true);
             WriteLiteral("</td>\n                </tr>\n\n                <tr>\n                    <th>\n                        Zähler\n                    </th>\n\n");
             EndContext();
                      // Both a null and an empty meter list count as missing parameters.
-                     if (cnt.Contract.Meters == null || cnt.Contract.Meters.Count == 0)
+                     if (entry.Contract.Meters == null || entry.Contract.Meters.Count == 0)
                     {
                         hasErrors = true;
 
@@ -224,7 +224,7 @@ namespace AspNetCore
             BeginContext(3613, 29, true);
             WriteLiteral("                        <td>\n");
             EndContext();
-                             foreach (var meter in cnt.Contract.Meters)
+                             foreach (var meter in entry.Contract.Meters)
                             {
 
             BeginContext(3777, 27, false);
@@ -250,12 +250,12 @@ namespace AspNetCore
             var dtpEndId = $"dtp_end_{contractIndex}";
 
             // Null and empty both mean "no billing periods".
-            var hasBillingPeriods = cnt.Contract.BillingPeriods != null
-                                     && cnt.Contract.BillingPeriods.Count > 0;
+            var hasBillingPeriods = entry.Contract.BillingPeriods != null
+                                     && entry.Contract.BillingPeriods.Count > 0;
 
             // A missing Taf6 object counts the same as an empty day-value list.
-            var hasDayValues = cnt.Taf6?.BillingPeriods != null
-                                && cnt.Taf6.BillingPeriods.Count > 0;
+            var hasDayValues = entry.Taf6?.BillingPeriods != null
+                                && entry.Taf6.BillingPeriods.Count > 0;
 
             BeginContext(4314, 13, true);
             WriteLiteral("\n            ");
@@ -342,7 +342,7 @@ namespace AspNetCore
                         EndContext();
                                      // Newest period first. OrderByDescending is a stable sort, so
                                      // periods with equal Begin keep their stored order.
-                                     foreach (var billingPeriod in cnt.Contract.BillingPeriods.OrderByDescending((bp) => bp.Begin))
+                                     foreach (var billingPeriod in entry.Contract.BillingPeriods.OrderByDescending((bp) => bp.Begin))
                                     {
 
 
@@ -481,7 +481,7 @@ namespace AspNetCore
 ");
                         EndContext();
                                      // Newest day-value period first, so row 0 is the latest.
-                                     foreach (var dayValuePeriod in cnt.Taf6.BillingPeriods.OrderByDescending((bp) => bp.Begin))
+                                     foreach (var dayValuePeriod in entry.Taf6.BillingPeriods.OrderByDescending((bp) => bp.Begin))
                                     {
 
 
@@ -596,11 +596,11 @@ namespace AspNetCore
             EndContext();
              // A contract starting in the future, compared against local time, gets neither
              // pickers nor a read button.
-             if (cnt.Contract.Begin <= DateTime.Now)
+             if (entry.Contract.Begin <= DateTime.Now)
             {
                 // TAF7 contracts get pickers and a button even without any periods, because their
                 // readout takes a free date range.
-                if (hasBillingPeriods || hasDayValues || cnt.Contract.TafId == TafId.Taf7)
+                if (hasBillingPeriods || hasDayValues || entry.Contract.TafId == TafId.Taf7)
                 {
 
             BeginContext(11031, 461, true);
@@ -650,7 +650,7 @@ namespace AspNetCore
             EndContext();
                         // TAF7 uses its own endpoint, and startReadingTaf7 sends only the contract
                         // index and the two dates, with no row index or mode.
-                        if (cnt.Contract.TafId == TafId.Taf7)
+                        if (entry.Contract.TafId == TafId.Taf7)
                         {
 
 
@@ -738,7 +738,7 @@ Write(hasErrors ? "disabled" : "");
              // For TAF7 both pickers are bounded to the contract span and preset to the whole
              // span. Start is limited to the day starts of Begin and of End-or-now. End may reach
              // the DayEnd of End-or-now.
-             if (cnt.Contract.TafId == TafId.Taf7)
+             if (entry.Contract.TafId == TafId.Taf7)
             {
 
 
@@ -752,7 +752,7 @@ Write(hasErrors ? "disabled" : "");
             WriteLiteral("\").data(\"DateTimePicker\").minDate(moment(\'");
             EndContext();
             BeginContext(14357, 41, false);
-                                                                                             Write(cnt.Contract.Begin.DayStart().ToIso8601());
+                                                                                             Write(entry.Contract.Begin.DayStart().ToIso8601());
             EndContext();
             BeginContext(14398, 29, true);
             WriteLiteral("\'));\n                    $(\"#");
@@ -764,7 +764,7 @@ Write(hasErrors ? "disabled" : "");
             WriteLiteral("\").data(\"DateTimePicker\").maxDate(moment(\'");
             EndContext();
             BeginContext(14481, 57, false);
-                                                                                             Write(cnt.Contract.End.GetEndTimeOrNow().DayStart().ToIso8601());
+                                                                                             Write(entry.Contract.End.GetEndTimeOrNow().DayStart().ToIso8601());
             EndContext();
             BeginContext(14538, 29, true);
             WriteLiteral("\'));\n                    $(\"#");
@@ -776,7 +776,7 @@ Write(hasErrors ? "disabled" : "");
             WriteLiteral("\").data(\"DateTimePicker\").date(moment(\'");
             EndContext();
             BeginContext(14618, 41, false);
-                                                                                           Write(cnt.Contract.Begin.DayStart().ToIso8601());
+                                                                                           Write(entry.Contract.Begin.DayStart().ToIso8601());
             EndContext();
             BeginContext(14659, 30, true);
             WriteLiteral("\'));\n\n                    $(\"#");
@@ -788,7 +788,7 @@ Write(hasErrors ? "disabled" : "");
             WriteLiteral("\").data(\"DateTimePicker\").minDate(moment(\'");
             EndContext();
             BeginContext(14741, 41, false);
-                                                                                           Write(cnt.Contract.Begin.DayStart().ToIso8601());
+                                                                                           Write(entry.Contract.Begin.DayStart().ToIso8601());
             EndContext();
             BeginContext(14782, 29, true);
             WriteLiteral("\'));\n                    $(\"#");
@@ -800,7 +800,7 @@ Write(hasErrors ? "disabled" : "");
             WriteLiteral("\").data(\"DateTimePicker\").maxDate(moment(\'");
             EndContext();
             BeginContext(14863, 55, false);
-                                                                                           Write(cnt.Contract.End.GetEndTimeOrNow().DayEnd().ToIso8601());
+                                                                                           Write(entry.Contract.End.GetEndTimeOrNow().DayEnd().ToIso8601());
             EndContext();
             BeginContext(14918, 29, true);
             WriteLiteral("\'));\n                    $(\"#");
@@ -812,7 +812,7 @@ Write(hasErrors ? "disabled" : "");
             WriteLiteral("\").data(\"DateTimePicker\").date(moment(\'");
             EndContext();
             BeginContext(14996, 55, false);
-                                                                                           Write(cnt.Contract.End.GetEndTimeOrNow().DayEnd().ToIso8601());
+                                                                                           Write(entry.Contract.End.GetEndTimeOrNow().DayEnd().ToIso8601());
             EndContext();
             BeginContext(15051, 21, true);
             WriteLiteral("\'));\n                ");
@@ -822,7 +822,7 @@ Write(hasErrors ? "disabled" : "");
             {
                 // hasBillingPeriods guarantees at least one entry, so FirstOrDefault returns a
                 // period here.
-                var lastBillingPeriod = cnt.Contract.BillingPeriods.OrderByDescending((bp) => bp.Begin).FirstOrDefault();
+                var lastBillingPeriod = entry.Contract.BillingPeriods.OrderByDescending((bp) => bp.Begin).FirstOrDefault();
 
 
             BeginContext(15321, 41, true);
