@@ -150,8 +150,8 @@ namespace TRuDI.HanAdapter.MibeLor
                 foreach (var evpId in evpList)
                 {
                     // progress from 0 to 100
-                    var taf7Count = contracts.Count(c => c.TafId != TafId.Taf6);
-                    progressCallback(new ProgressInfo(100 * (taf7Count + 1) / evpList.Count, $"Lade Vertrag {taf7Count + 1} von {evpList.Count}"));
+                    var loadedCount = contracts.Count(c => c.TafId != TafId.Taf6);
+                    progressCallback(new ProgressInfo(100 * (loadedCount + 1) / evpList.Count, $"Lade Vertrag {loadedCount + 1} von {evpList.Count}"));
 
                     var contract = await GetContractInfo(evpId, ct);
                     contracts.Add(contract);
@@ -159,8 +159,8 @@ namespace TRuDI.HanAdapter.MibeLor
                     if (contract.TafId != TafId.Taf7)
                     {
                         // Get matching TAF-6
-                        var taf6Id = await GetContractInfoTaf6(evpId, ct);
-                        contracts.Add(taf6Id);
+                        var taf6Contract = await GetContractInfoTaf6(evpId, ct);
+                        contracts.Add(taf6Contract);
                     }
                 }
 
@@ -246,7 +246,7 @@ namespace TRuDI.HanAdapter.MibeLor
                     CustomerId = ctx.Contract.ConsumerId,
                     InvoicingPartyId = ctx.Contract.SupplierId,
                     SignedTafProfile = contract.TafProfile,
-                    ServiceCategoryKind = GetServiceCategory((ObisMedium)ctx.Contract.Medium),
+                    ServiceCategoryKind = GetServiceCategory(ctx.Contract.Medium),
                 };
 
                 var (cmdDoc, _, _) = await Request("/system?method=update", ct);
@@ -255,14 +255,14 @@ namespace TRuDI.HanAdapter.MibeLor
 
 
                 // get issuer certificate
-                var (certDoc, _, _) = await Request("/sm?method=get-cert&name=cert-wan-sig", ct);
-                var (wanSigDoc, _, _) = await Request("/sm?method=get-cert&name=cert-issuer", ct);
+                var (wanSigDoc, _, _) = await Request("/sm?method=get-cert&name=cert-wan-sig", ct);
+                var (issuerDoc, _, _) = await Request("/sm?method=get-cert&name=cert-issuer", ct);
 
                 xmlBuilder.Certificates.Add(new Certificate
                 {
                     CertId = 1,
                     CertType = CertType.Issuer,
-                    CertContent = Convert.FromBase64String(XmlParser.GetCertificateContent(wanSigDoc, "cert-issuer"))
+                    CertContent = Convert.FromBase64String(XmlParser.GetCertificateContent(issuerDoc, "cert-issuer"))
                 });
 
                 xmlBuilder.Certificates.Add(new Certificate
@@ -270,7 +270,7 @@ namespace TRuDI.HanAdapter.MibeLor
                     CertId = 2,
                     ParentCertId = 1,
                     CertType = CertType.SmgwSig,
-                    CertContent = Convert.FromBase64String(XmlParser.GetCertificateContent(certDoc, "cert-wan-sig"))
+                    CertContent = Convert.FromBase64String(XmlParser.GetCertificateContent(wanSigDoc, "cert-wan-sig"))
                 });
 
                 xmlBuilder.Certificates.Add(new Certificate
@@ -573,12 +573,11 @@ namespace TRuDI.HanAdapter.MibeLor
                     TariffName = contract.TafName,
                     CustomerId = contract.ConsumerId,
                     InvoicingPartyId = contract.SupplierId,
-                    ServiceCategoryKind = GetServiceCategory((ObisMedium)contract.Medium)
+                    ServiceCategoryKind = GetServiceCategory(contract.Medium)
                 };
 
                 var (commandDoc, _, _) = await Request("/system?method=update", ct);
-                var secondaryCommandDoc = commandDoc;
-                var smgwId = XmlParser.GetSmgwId(secondaryCommandDoc);
+                var smgwId = XmlParser.GetSmgwId(commandDoc);
                 xmlBuilder.SmgwId = smgwId?.Split(':').First();
 
                 xmlBuilder.Certificates.Add(new Certificate
@@ -780,7 +779,7 @@ namespace TRuDI.HanAdapter.MibeLor
             return contract;
         }
 
-        private async Task<(XDocument doc, byte[] pkcs12, byte[] sig)> Request(string path, CancellationToken ct, bool convertCp1252ToUtf8 = false)
+        private async Task<(XDocument doc, byte[] content, byte[] sig)> Request(string path, CancellationToken ct, bool convertCp1252ToUtf8 = false)
         {
             var url = baseUrl + path;
             logger.Info("Sending request: {0}", url);
@@ -841,9 +840,8 @@ namespace TRuDI.HanAdapter.MibeLor
             string decodedContent;
             if (convertCp1252ToUtf8)
             {
-                byte[] iso88591Bytes = contentBytes;
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                var utf8Bytes = Encoding.Convert(Encoding.GetEncoding(1252), Encoding.UTF8, iso88591Bytes);
+                var utf8Bytes = Encoding.Convert(Encoding.GetEncoding(1252), Encoding.UTF8, contentBytes);
                 decodedContent = Encoding.UTF8.GetString(utf8Bytes);
                 LogResponseContent(path, decodedContent);
                 var doc1 = XmlParser.Parse(decodedContent);
