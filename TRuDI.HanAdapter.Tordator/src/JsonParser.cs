@@ -99,8 +99,7 @@ namespace TRuDI.HanAdapter.Tordator
             var textReader = new StreamReader(stream);
             using (var reader = new JsonTextReader(textReader))
             {
-                var result = serializer.Deserialize<RegisterValuesContainer>(reader);
-                return result;
+                return serializer.Deserialize<RegisterValuesContainer>(reader);
             }
         }
 
@@ -110,8 +109,7 @@ namespace TRuDI.HanAdapter.Tordator
             var textReader = new StreamReader(stream);
             using (var reader = new JsonTextReader(textReader))
             {
-                var result = serializer.Deserialize<List<RegisterValuesContainer>>(reader);
-                return result;
+                return serializer.Deserialize<List<RegisterValuesContainer>>(reader);
             }
         }
 
@@ -204,8 +202,7 @@ namespace TRuDI.HanAdapter.Tordator
         /// </summary>
         public static DateTime EpochToLocalDateTime(long unixTime)
         {
-            var datetime = DateTimeOffset.FromUnixTimeSeconds(unixTime).UtcDateTime;
-            return datetime.ToLocalTime();
+            return DateTimeOffset.FromUnixTimeSeconds(unixTime).UtcDateTime.ToLocalTime();
         }
 
         /// <summary>
