@@ -315,33 +315,33 @@ public class HanAdapterPrireVik : IHanAdapter
 
                 if (newContract.TafId == TafId.Taf1)
                 {
-                    var nullContract = new ContractInfoPrireVik();
-                    nullContract.TafId = TafId.Taf6;
-                    nullContract.Description = string.Empty;
-                    nullContract.Begin = newContract.Begin;
-                    nullContract.ConsumerId = newContract.ConsumerId;
-                    nullContract.End = newContract.End;
-                    nullContract.MeteringPointId = newContract.MeteringPointId;
-                    nullContract.Meters = newContract.Meters;
-                    nullContract.SupplierId = newContract.SupplierId;
-                    nullContract.TafName = newContract.TafName;
-                    nullContract.ContractId = contractResId;
-                    nullContract.MeterDetails = meterDetails;
+                    var taf6Contract = new ContractInfoPrireVik();
+                    taf6Contract.TafId = TafId.Taf6;
+                    taf6Contract.Description = string.Empty;
+                    taf6Contract.Begin = newContract.Begin;
+                    taf6Contract.ConsumerId = newContract.ConsumerId;
+                    taf6Contract.End = newContract.End;
+                    taf6Contract.MeteringPointId = newContract.MeteringPointId;
+                    taf6Contract.Meters = newContract.Meters;
+                    taf6Contract.SupplierId = newContract.SupplierId;
+                    taf6Contract.TafName = newContract.TafName;
+                    taf6Contract.ContractId = contractResId;
+                    taf6Contract.MeterDetails = meterDetails;
 
                     var radioCommandObis = "28403-0000630101FF";
                     var radioCommandTimestamps =
                         await SendWithRetry(
                             $"cldevs/{consumerLdId}/contracts/{contractResId}/{radioCommandObis}/attributes/2/?");
                     var timestampList = XmlParser.ParseBillingTimestamps(radioCommandTimestamps);
-                    var billingPeriodList2 = new List<BillingPeriod>();
+                    var taf6BillingPeriodList = new List<BillingPeriod>();
                     var begin = newContract.Begin;
                     foreach (var timestamp in timestampList)
                     {
                         var period = new BillingPeriod {End = timestamp};
 
-                        if (billingPeriodList2.Count > 0)
+                        if (taf6BillingPeriodList.Count > 0)
                         {
-                            period.Begin = billingPeriodList2.Last().End.Value;
+                            period.Begin = taf6BillingPeriodList.Last().End.Value;
                         }
                         else
                         {
@@ -350,21 +350,21 @@ public class HanAdapterPrireVik : IHanAdapter
                                 : period.End.Value.AddDays(-1);
                         }
 
-                        billingPeriodList2.Add(period);
+                        taf6BillingPeriodList.Add(period);
                     }
 
-                    if (billingPeriodList2.Count == 0)
+                    if (taf6BillingPeriodList.Count == 0)
                     {
-                        billingPeriodList2.Add(new BillingPeriod {Begin = newContract.Begin});
+                        taf6BillingPeriodList.Add(new BillingPeriod {Begin = newContract.Begin});
                     }
                     else
                     {
-                        billingPeriodList2.Add(
-                            new BillingPeriod {Begin = billingPeriodList2.Last().End.Value});
+                        taf6BillingPeriodList.Add(
+                            new BillingPeriod {Begin = taf6BillingPeriodList.Last().End.Value});
                     }
 
-                    nullContract.BillingPeriods = billingPeriodList2;
-                    contractList.Add(nullContract);
+                    taf6Contract.BillingPeriods = taf6BillingPeriodList;
+                    contractList.Add(taf6Contract);
                 }
             }
 
@@ -445,8 +445,7 @@ public class HanAdapterPrireVik : IHanAdapter
                 var end = ctx.End <= DateTime.Now ? ctx.End : DateTime.Now;
                 var eventRequestResult = await SendWithRetry(
                     $"cldevs/{consumerLdId}/consumers/{defaultConsumerId}/28403-0000636203FF/attributes/9/?q.fromtime={start.ToLocalTime().ToString(DateTimeFormat)}&q.totime={end.ToLocalTime().ToString(DateTimeFormat)}");
-                XmlParser.ArrayRequestAttributes eventAttributes;
-                eventAttributes = XmlParser.ParseArrayRequestAttributes(eventRequestResult);
+                var eventAttributes = XmlParser.ParseArrayRequestAttributes(eventRequestResult);
                 var firstEventid = eventAttributes.FirstMatch;
                 var nrOfEvents = eventAttributes.EntriesRequested;
                 if (nrOfEvents > 0)
@@ -502,7 +501,7 @@ public class HanAdapterPrireVik : IHanAdapter
                     derivedOmlObis = "28403-0000630101FF";
                 }
                 var derivedOmlPath =
-                    $"{"q.fromtime="}{ctx.Start.ToLocalTime().ToString(DateTimeFormat)}{"&q.totime="}{ctx.End.ToLocalTime().ToString(DateTimeFormat)}";
+                    $"q.fromtime={ctx.Start.ToLocalTime().ToString(DateTimeFormat)}&q.totime={ctx.End.ToLocalTime().ToString(DateTimeFormat)}";
                 var derivedOml = await SendWithRetry(
                     $"cldevs/{consumerLdId}/contracts/{contract.ContractId}/{derivedOmlObis}/attributes/2/?{derivedOmlPath}"); //radio commands einlesen
                 cancellationToken.ThrowIfCancellationRequested();
@@ -584,8 +583,8 @@ public class HanAdapterPrireVik : IHanAdapter
 
         foreach (var meterReading in meterReadings)
         {
-            meterReading.IntervalBlocks.First().IntervalReadings.Sort(new Comparison<IntervalReading>((a, b) =>
-                a.TimePeriod.Start.ToUniversalTime().CompareTo(b.TimePeriod.Start.ToUniversalTime())));
+            meterReading.IntervalBlocks.First().IntervalReadings.Sort((a, b) =>
+                a.TimePeriod.Start.ToUniversalTime().CompareTo(b.TimePeriod.Start.ToUniversalTime()));
 
             if (meterReading.IntervalBlocks.Count > 0)
             {
@@ -691,8 +690,8 @@ public class HanAdapterPrireVik : IHanAdapter
 
             if (intervalList.IntervalReadings.Count > 0)
             {
-                intervalList.IntervalReadings.Sort(new Comparison<IntervalReading>((a, b) =>
-                    a.TimePeriod.Start.ToUniversalTime().CompareTo(b.TimePeriod.Start.ToUniversalTime())));
+                intervalList.IntervalReadings.Sort((a, b) =>
+                    a.TimePeriod.Start.ToUniversalTime().CompareTo(b.TimePeriod.Start.ToUniversalTime()));
                 meterReading.IntervalBlocks.Add(intervalList);
             }
 
@@ -788,9 +787,7 @@ public class HanAdapterPrireVik : IHanAdapter
             xmlBuilder.MeterReadings = await ReadCurrentMeterRegisters(contract, consumerLdId);
             progressCallback(new ProgressInfo(50, "Aktuelle Registerwerte werden abgerufen"));
 
-            var meterReadings = xmlBuilder.MeterReadings;
-
-            meterReadings.AddRange(await ReadDerivedRegisters(contract, consumerLdId));
+            xmlBuilder.MeterReadings.AddRange(await ReadDerivedRegisters(contract, consumerLdId));
 
             progressCallback(new ProgressInfo(100, "Aktuelle Registerwerte erfolgreich geladen"));
             return (xmlBuilder.GenerateXmlDocument(), null);
@@ -918,9 +915,7 @@ public class HanAdapterPrireVik : IHanAdapter
 
     private async Task<string> GetConsumerLDevId()
     {
-        var defaultDevId = await GetDefaultResourceId("cldevs/");
-
-        return defaultDevId;
+        return await GetDefaultResourceId("cldevs/");
     }
 
     private async Task<string> GetDefaultResourceId(string resUrl)
@@ -931,9 +926,9 @@ public class HanAdapterPrireVik : IHanAdapter
 
     private async Task<List<string>> GetRessourceIdList(string resUrl)
     {
-        var contractIds = await SendWithRetry(resUrl);
+        var resourceList = await SendWithRetry(resUrl);
 
-        return XmlParser.GetAttributeValues(contractIds, "href").Select(s => s.TrimEnd('/')).ToList();
+        return XmlParser.GetAttributeValues(resourceList, "href").Select(s => s.TrimEnd('/')).ToList();
     }
 
     private async Task<string> GetCosemAttributeValue(string resUrl)
@@ -974,26 +969,24 @@ public class HanAdapterPrireVik : IHanAdapter
     private async Task<List<string>> GetCosemStructure(string resUrl, string type)
     {
         var result = await SendWithRetry(resUrl);
-        var ret = XmlParser.ParseStructure(result, type);
-        return ret;
+        return XmlParser.ParseStructure(result, type);
     }
 
-    private async Task<List<MeterDto>> GetMeterIds(string clDevId, string tafId, string tafObis)
+    private async Task<List<MeterDto>> GetMeterIds(string clDevId, string contractId, string tafObis)
     {
-        var result = await SendWithRetry($"cldevs/{clDevId}/contracts/{tafId}/{tafObis}/attributes/9");
+        var result = await SendWithRetry($"cldevs/{clDevId}/contracts/{contractId}/{tafObis}/attributes/9");
         logger.Trace("Received content: {0}", result);
-        var meterIds = XmlParser.ParseMeterObject(result);
-        if (meterIds == null)
+        var meter = XmlParser.ParseMeterObject(result);
+        if (meter == null)
         {
             return null;
         }
         else
         {
-            var valuesUrl = $"cldevs/{clDevId}/meters/{meterIds.MeterLocalId}/{meterIds.Obis}/attributes/5/";
-            var meter = meterIds;
-            var result2 = await GetCosemAttributeValue(valuesUrl);
-            meter.MeterDinId = XmlParser.HexToString(result2);
-            return new List<MeterDto> {meterIds};
+            var valuesUrl = $"cldevs/{clDevId}/meters/{meter.MeterLocalId}/{meter.Obis}/attributes/5/";
+            var meterDinIdHex = await GetCosemAttributeValue(valuesUrl);
+            meter.MeterDinId = XmlParser.HexToString(meterDinIdHex);
+            return new List<MeterDto> {meter};
         }
     }
 
@@ -1229,20 +1222,20 @@ public class HanAdapterPrireVik : IHanAdapter
             progressCallback(new ProgressInfo(50, "Lese Firmware-Version"));
 
             var consumerLdId = await this.GetConsumerLDevId();
-            var gwList = await this.GetDefaultResourceId($"cldevs/{consumerLdId}/gws/");
+            var gatewayId = await this.GetDefaultResourceId($"cldevs/{consumerLdId}/gws/");
             
             var gwFirmwareVersion = await this.GetCosemAttributeValue(
-                $"cldevs/{consumerLdId}/gws/{gwList}/28018-0001000200FF/attributes/2/");
+                $"cldevs/{consumerLdId}/gws/{gatewayId}/28018-0001000200FF/attributes/2/");
             var gwPublicVersion = await this.GetCosemAttributeValue(
-                $"cldevs/{consumerLdId}/gws/{gwList}/28018-0001000200FF/attributes/3/");
+                $"cldevs/{consumerLdId}/gws/{gatewayId}/28018-0001000200FF/attributes/3/");
             var gwPackageIdentification = await this.GetCosemAttributeValue(
-                $"cldevs/{consumerLdId}/gws/{gwList}/28018-0001000200FF/attributes/4/");
+                $"cldevs/{consumerLdId}/gws/{gatewayId}/28018-0001000200FF/attributes/4/");
             var gwImageIdentifier =
                 await this.SendWithRetry(
-                    $"cldevs/{consumerLdId}/gws/{gwList}/28018-0001000200FF/attributes/5/");
+                    $"cldevs/{consumerLdId}/gws/{gatewayId}/28018-0001000200FF/attributes/5/");
             var gwActiveFirmware =
                 await this.GetCosemAttributeValue(
-                    $"cldevs/{consumerLdId}/gws/{gwList}/28018-0001000200FF/attributes/6/");
+                    $"cldevs/{consumerLdId}/gws/{gatewayId}/28018-0001000200FF/attributes/6/");
 
             this.firmwareComponents.Clear();
             this.firmwareComponents.Add(new FirmwareComponent
