@@ -64,7 +64,6 @@ namespace TRuDI.HanAdapter.Caltetia
         private static XDocument GetXmlFromCms(byte[] data)
         {
             var sd = new CmsSignedDataParser(data);
-            var ok = sd.GetSignedContent().ContentType;
 
             MemoryStream content = new MemoryStream();
             sd.GetSignedContent().ContentStream.CopyTo(content);
@@ -72,8 +71,8 @@ namespace TRuDI.HanAdapter.Caltetia
             string str = Encoding.UTF8.GetString(content.ToArray());
 
             // Blanks the password element's text before parsing, so the secret never reaches the
-            // XDocument. The search starts 11 characters on, the length of "<us:password",
-            // skipping past its name.
+            // XDocument. The search for the tag's '>' starts 11 characters on, inside the name
+            // "<us:password".
             int pos = str.IndexOf("<us:password");
             if (pos != -1)
             {
