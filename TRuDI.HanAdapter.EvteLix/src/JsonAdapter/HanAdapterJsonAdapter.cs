@@ -114,7 +114,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
         {
             var progressInfo = new ProgressInfo("Auslesen der Vertragsdaten wurde gestartet.");
             progressInfo.Progress = -1;
-            var res = new List<ContractInfo>();
+            var contracts = new List<ContractInfo>();
             AdapterError adapterError = null;
 
             try
@@ -132,13 +132,13 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                 _logger.Debug("Request: " + jsonRequest);
 
                 // Post Request
-                var res1 = await this.PostAsync(
+                var res = await this.PostAsync(
                         string.Format(_pocTemplate, this.baseUri, this.userId),
                          sc,
                          ct)
                                      .ConfigureAwait(false);
 
-                var response = res1.Item2;
+                var response = res.Item2;
                 if (!response.IsSuccessStatusCode)
                 {
                     _logger.Error("Readout failed " + response.StatusCode);
@@ -158,8 +158,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                     throw new ArgumentNullException("userInfo or usagePoints are null");
                 }
 
-                cUserInfo userInfo = new cUserInfo();
-                userInfo = mResp.userInfo;
+                var userInfo = mResp.userInfo;
                 var progressvalue = 0;
                 if (userInfo.usagePoints.Count > 0)
                 {
@@ -174,27 +173,24 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                 {
                     var contract = new ContractInfo();
 
-                    Type tafIdType = typeof(TafId);
-                    if (tafIdType == null) throw new InvalidOperationException("Type TafId nicht gefunden");
-                    int tmpTafId = int.Parse(usagePoint.tafNumber, NumberStyles.HexNumber);
-                    contract.TafId = (TafId)Enum.Parse(tafIdType, tmpTafId.ToString() ?? "");
+                    contract.TafId = (TafId)int.Parse(usagePoint.tafNumber, NumberStyles.HexNumber);
 
-                    contract.TafName = usagePoint.usagePointId; // ok
-                    contract.Description = usagePoint.usagePointName; // ok
+                    contract.TafName = usagePoint.usagePointId;
+                    contract.Description = usagePoint.usagePointName;
 
                     var meters = new List<string>();
                     foreach (var meter in usagePoint.meters)
                         meters.Add(meter.meterId);
 
-                    contract.Meters = meters;                                       // ok
-                    contract.MeteringPointId = usagePoint.meteringPointId;          // ok
-                    contract.SupplierId = usagePoint.deliveryId;                    // ok
-                    contract.ConsumerId = this.userId.Substring(0, this.userId.Length - ".sm".Length);              // ok
+                    contract.Meters = meters;
+                    contract.MeteringPointId = usagePoint.meteringPointId;
+                    contract.SupplierId = usagePoint.deliveryId;
+                    contract.ConsumerId = this.userId.Substring(0, this.userId.Length - ".sm".Length);
 
                     if (!string.IsNullOrEmpty(usagePoint.startTime))
-                        contract.Begin = DateTime.Parse(usagePoint.startTime);       // ok
+                        contract.Begin = DateTime.Parse(usagePoint.startTime);
                     if (!string.IsNullOrEmpty(usagePoint.endTime))
-                        contract.End = DateTime.Parse(usagePoint.endTime);           // ok
+                        contract.End = DateTime.Parse(usagePoint.endTime);
 
                     var billingPeriods = new List<BillingPeriod>();
                     foreach (var billingPeriod in usagePoint.billingPeriods)
@@ -219,14 +215,14 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                     }
                     contract.BillingPeriods = billingPeriods;
 
-                    res.Add(contract);
+                    contracts.Add(contract);
 
                     if (usagePoint.hasOnDemandDeliveryRef && contract.TafId != TafId.DailyValue && usagePoint.tafState != eTafState.Disabled)
                     {
                         // hat onDemandDeliveryRef (Lastgang jetzt?)
                         _logger.Debug($"Generating a Taf6 for {usagePoint.usagePointId}");
                         var taf6Variant = GenerateTaf6(contract, usagePoint.captureTime);
-                        res.Add(taf6Variant);
+                        contracts.Add(taf6Variant);
                     }
                     progressInfo.Progress += progressvalue;
                     progressInfo.Message = "Daten werden aufbereitet...";
@@ -249,7 +245,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                 this._actualProgressCallback = null;
 
             }
-            return (res, adapterError);
+            return (contracts, adapterError);
         }
 
         public override async Task<(XDocument, AdapterError)> LoadData(
@@ -300,15 +296,14 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
             try
             {
                 myProgress.rangeFrom = 0; myProgress.rangeTo = 10;
-                (var databases1, var tb, AdapterError adapterError1) = await this.LoadUsagePointInfo(ctx.Contract, usagepoints, ct, myProgress).ConfigureAwait(false);
-                transparencyBit = tb;
-                if (adapterError1 != null)
+                (var loadedDatabases, transparencyBit, AdapterError usagePointError) = await this.LoadUsagePointInfo(ctx.Contract, usagepoints, ct, myProgress).ConfigureAwait(false);
+                if (usagePointError != null)
                 {
                     adapterError = new AdapterError(ErrorType.Other, $"Abruf der SMGW-Usagepoint-Infos fehlgeschlagen.");
-                    _logger.Error($"Abruf der SMGW-Usagepoint-Infos fehlgeschlagen. {adapterError1.Message}");
+                    _logger.Error($"Abruf der SMGW-Usagepoint-Infos fehlgeschlagen. {usagePointError.Message}");
                 }
                 else
-                    databases = databases1;
+                    databases = loadedDatabases;
             }
             catch (Exception ex)
             {
@@ -323,12 +318,12 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                 {
                     myProgress.rangeFrom = 11;
                     myProgress.rangeTo = 50;
-                    AdapterError adapterError1 = await this.ReadLogEntries(fromTimeReadings.GetValueOrDefault(), toTimeReadings.GetValueOrDefault(),
+                    AdapterError logError = await this.ReadLogEntries(fromTimeReadings.GetValueOrDefault(), toTimeReadings.GetValueOrDefault(),
                     usagepoints.UsagePoint[0], ct, myProgress).ConfigureAwait(false);
-                    if (adapterError1 != null)
+                    if (logError != null)
                     {
                         adapterError = new AdapterError(ErrorType.Other, $"Abruf der SMGW-Logeinträge fehlgeschlagen.");
-                        _logger.Error($"Abruf der SMGW-Logeinträge fehlgeschlagen. {adapterError1.Message}");
+                        _logger.Error($"Abruf der SMGW-Logeinträge fehlgeschlagen. {logError.Message}");
                     }
                 }
                 catch (Exception ex)
@@ -371,13 +366,13 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
 
 
 
-                        AdapterError adapterError1 =
+                        AdapterError meterError =
                             await this.ReadMeterReadingsByDBType(ctx.Contract, meterReadingTotalList, fromTimeReadings, toTimeReadings, transparencyBit, 
                             db, ct, db.databaseType, subProgress).ConfigureAwait(false);
-                        if (adapterError1 != null)
+                        if (meterError != null)
                         {
                             adapterError = new AdapterError(ErrorType.Other, $"Abruf der SMGW-MeterReadings fehlgeschlagen.");
-                            _logger.Error($"Abruf der SMGW-MeterReadings fehlgeschlagen. {adapterError1.Message}");
+                            _logger.Error($"Abruf der SMGW-MeterReadings fehlgeschlagen. {meterError.Message}");
                             break;
                         }
                         else // Erhöhung nur bei Erfolg
@@ -421,7 +416,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                 myProgress.progressInfo.Message = "Laden der Daten abgeschlossen.";
             }
 
-            (XDocument xDoc, AdapterError adapterError2) = (null, adapterError);
+            (XDocument xDoc, AdapterError documentError) = (null, adapterError);
             if (adapterError == null)
             {
                 try
@@ -432,14 +427,14 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                 {
                     _logger.ErrorException("Converting XDocument failed", ex);
                     myProgress.progressInfo.Message = "Laden der Daten fehlgeschlagen.";
-                    adapterError2 = new AdapterError(ErrorType.Other, myProgress.progressInfo.Message);
+                    documentError = new AdapterError(ErrorType.Other, myProgress.progressInfo.Message);
                 }
             }
 
             myProgress.progressInfo.Progress = 100;
             myProgress.Invoke();
 
-            return (xDoc, adapterError2);
+            return (xDoc, documentError);
         }
 
         private XDocument ConvertUsagepointsToXML(Usagepoints usagepoints)
@@ -487,7 +482,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                 throw new Exception("Readout failed " + response.StatusCode);
             }
 
-            var content = response.Content.ReadAsStringAsync().Result.ToString();
+            var content = response.Content.ReadAsStringAsync().Result;
             cUsagePointInfoResponse mResp = null;
             try
             {
@@ -513,15 +508,14 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
             #region ServiceKind - in MeterReading more information for every meter
             if (databases != null && databases.Count > 0)
             {
-                var tmp = databases.Exists(x => x.databaseType == eDatabaseType.origin);
-                if (tmp)
+                if (databases.Exists(x => x.databaseType == eDatabaseType.origin))
                 {
-                    var tmpDB = databases.Find(x => x.databaseType == eDatabaseType.origin);
-                    if (tmpDB.channels != null && tmpDB.channels.Count > 0)
+                    var originDatabase = databases.Find(x => x.databaseType == eDatabaseType.origin);
+                    if (originDatabase.channels != null && originDatabase.channels.Count > 0)
                     {
                         try
                         {
-                            usagepoint.ServiceCategory.kind = ((int)GetServiceCategoryType(tmpDB.channels[0].obis)).ToString();
+                            usagepoint.ServiceCategory.kind = ((int)GetServiceCategoryType(originDatabase.channels[0].obis)).ToString();
                         }
                         catch (Exception ex)
                         {
@@ -568,22 +562,22 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
             foreach (var item in this._smgwInfo.certificates.wan)
             {
                 certid++;
-                var cert1 = new Certificate()
+                var sigCertificate = new Certificate()
                 {
                     certId = certid,
                     certType = 1,
                     certContent = cStringConverter.StringToByteArray(item.sig)
                 };
-                usagepoint.Certificate.Add(cert1);
+                usagepoint.Certificate.Add(sigCertificate);
 
                 certid++;
-                var cert2 = new Certificate()
+                var subCaCertificate = new Certificate()
                 {
                     certId = certid,
                     certType = 2,
                     certContent = cStringConverter.StringToByteArray(item.subca)
                 };
-                usagepoint.Certificate.Add(cert2);
+                usagepoint.Certificate.Add(subCaCertificate);
             }
 
             usagepoint.SMGW.certId = new List<byte>();
@@ -814,7 +808,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
 
             if (res.Item2.IsSuccessStatusCode)
             {
-                var content = res.Item2.Content.ReadAsStringAsync().Result.ToString();
+                var content = res.Item2.Content.ReadAsStringAsync().Result;
                 var readoutresult = cReadingsResponse.CreateInstance(content);
                 foreach (var channel in readoutresult.readings.channels)
                 {
@@ -834,19 +828,19 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                                 meterReading.ReadingType = new ReadingTypeExtension();
                                 meterReading.ReadingType.powerOfTenMultiplier = POWER_OR_TEN_MULTIPLIER;
 
-                                var tmpItem = database.channels.Find(x => string.Compare(x.obis, channel.obis, ignoreCase: true) == 0);
-                                if (tmpItem != null)
+                                var channelInfo = database.channels.Find(x => string.Compare(x.obis, channel.obis, ignoreCase: true) == 0);
+                                if (channelInfo != null)
                                 {
-                                    if (!string.IsNullOrEmpty(tmpItem.unit))
+                                    if (!string.IsNullOrEmpty(channelInfo.unit))
                                     {
-                                        meterReading.ReadingType.uom = GetUOM(int.Parse(tmpItem.unit));
+                                        meterReading.ReadingType.uom = GetUOM(int.Parse(channelInfo.unit));
                                     }
                                     else
                                     {
                                         meterReading.ReadingType.uom = ((int)uom.Wh).ToString();
                                     }
 
-                                    meterReading.ReadingType.scaler = short.Parse(tmpItem.scaler);
+                                    meterReading.ReadingType.scaler = short.Parse(channelInfo.scaler);
 
                                     var flagSeparator = channel.obis.IndexOf('.');
                                     if (database.databaseType == eDatabaseType.origin)
@@ -856,13 +850,13 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                                     else
                                     {
                                         var privSuffix = contract.TafName.Substring(contract.TafName.IndexOf('.') + 1);
-                                        var tmpOBISQLN = channel.obis;
+                                        var qualifiedLogicalName = channel.obis;
                                         if (flagSeparator <= 0)
                                         {
-                                            tmpOBISQLN = tmpOBISQLN + "." + privSuffix;
+                                            qualifiedLogicalName = qualifiedLogicalName + "." + privSuffix;
                                         }
 
-                                        meterReading.ReadingType.qualifiedLogicalName = tmpOBISQLN;
+                                        meterReading.ReadingType.qualifiedLogicalName = qualifiedLogicalName;
                                     }
 
                                     meterReading.ReadingType.obisCode = channel.obis;
@@ -919,17 +913,17 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                             foreach (var item in channel.readings)
                             {
 
-                                IntervalReadingExtension i = new IntervalReadingExtension();
-                                i.value = item.value;
-                                i.targetTime = item.targetTime.Value;
-                                i.timePeriod1 = new DateTimeInterval()
+                                IntervalReadingExtension intervalReading = new IntervalReadingExtension();
+                                intervalReading.value = item.value;
+                                intervalReading.targetTime = item.targetTime.Value;
+                                intervalReading.timePeriod1 = new DateTimeInterval()
                                 {
                                     start = item.captureTime.Value,
                                     duration = meterReading.ReadingType.measurementPeriod
                                 };
                                 if (!string.IsNullOrEmpty(item.signature)) // optional
                                 {
-                                    i.signature = item.signature;
+                                    intervalReading.signature = item.signature;
                                 }
 
                                 // statusWord separieren                         
@@ -938,17 +932,17 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                                     var arrStatus = cStatusWordCombined.Parse(item.cosemStatus); // wenn kein Strich trennzeichen ballert es.
                                     if (!arrStatus.statusWordSMGW.transparencybit)
                                     {
-                                        i.statusFNN = item.cosemStatus;
+                                        intervalReading.statusFNN = item.cosemStatus;
                                     }
 
-                                    i.statusPTB = arrStatus.GetPtbStatusWord();
+                                    intervalReading.statusPTB = arrStatus.GetPtbStatusWord();
                                 }
                                 catch (Exception)
                                 {
                                     // will schon ein valider FNN-Wert anliegt
-                                    i.statusFNN = item.cosemStatus;
+                                    intervalReading.statusFNN = item.cosemStatus;
                                 }
-                                intervalBlock.IntervalReading.Add(i);
+                                intervalBlock.IntervalReading.Add(intervalReading);
                             }
 
 
@@ -1034,10 +1028,10 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                         throw new Exception("Readout failed " + response.StatusCode);
                     }
 
-                    var content = response.Content.ReadAsStringAsync().Result.ToString();
+                    var content = response.Content.ReadAsStringAsync().Result;
                     var readoutresult = cLogResponse.CreateInstance(content);
                     _logger.Debug($"Readout {readoutresult.logbook.entries.Count} Entries.");
-                    if (readoutresult.logbook.entries.Count < 1500)
+                    if (readoutresult.logbook.entries.Count < MAX_LOGENTRIES_PER_READOUT)
                     {
                         lastLogEntryReached = true;
                     }
@@ -1065,7 +1059,7 @@ namespace TRuDI.HanAdapter.EvteLix.JsonAdapter
                         requestLog.fromTime = null;
                         requestLog.toTime = null;
                         requestLog.fromindex = lastIndex;
-                        requestLog.count = 1500; // nimmt immer 1500 Einträge
+                        requestLog.count = MAX_LOGENTRIES_PER_READOUT; // nimmt immer 1500 Einträge
                     }
 
                     // Einträge anhängen zu anderen Einträgen

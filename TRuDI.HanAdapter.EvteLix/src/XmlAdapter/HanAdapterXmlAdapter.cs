@@ -103,8 +103,6 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                 // becoming an AdapterError.
                 _actualProgressCallback(progressInfo); // call callback first time
 
-                List<ContractInfo> contractInfos = new List<ContractInfo>();
-
                 // ArgumentNullException takes a parameter name as its sole string, so this text
                 // ends up as the parameter name and not as the message.
                 if (string.IsNullOrEmpty(baseUri)) { throw new ArgumentNullException("baseUri is null or empty"); }
@@ -184,8 +182,6 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
             var progressInfo = new ProgressInfo("Laden der Daten wurde gestartet.");
             progressInfo.Progress = -1;
 
-            var contracts = new List<ContractInfo>();
-            
             try
             {
                 _actualProgressCallback = progressCallback;   // save as actual progress callback
@@ -193,8 +189,6 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                 progressInfo.Progress = 0;        // progress in percentage
                 _actualProgressCallback(progressInfo); // call callback first time
 
-                List<ContractInfo> contractInfos = new List<ContractInfo>();
-                
                 if (ctx == null)
                 {
                     _logger.Error("AdapterContext is null");
@@ -221,20 +215,20 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
 
                     // A single pass; if DoReadOut fails, the whole load fails, as a failed log day
                     // does below.
-                    (XDocument, AdapterError) connectAdapter = (null, null);
+                    (XDocument, AdapterError) readout = (null, null);
                     for (int rep = 0; rep < 1; ++rep)
                     {
-                        connectAdapter = await Task<(XDocument, AdapterError)>.Run(() => { return DoReadOut(ctxMeterValues, ct); });
+                        readout = await Task<(XDocument, AdapterError)>.Run(() => { return DoReadOut(ctxMeterValues, ct); });
 
-                        if ( null == connectAdapter.Item2)
+                        if ( null == readout.Item2)
                         {
-                            meterList = connectAdapter.Item1;
+                            meterList = readout.Item1;
                             break;
                         }
                     }
 
-                    if (connectAdapter.Item2 != null)
-                        throw new Exception(connectAdapter.Item2.Message);
+                    if (readout.Item2 != null)
+                        throw new Exception(readout.Item2.Message);
                 }
 
                 progressInfo.Progress = 20;
@@ -261,7 +255,7 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                         BillingPeriod = ctx.BillingPeriod,
                         Contract = ctx.Contract,
                         End = ctx.Start.AddDays(1),
-                        Start = ctx.Start.AddDays(0),
+                        Start = ctx.Start,
                         WithData = false,
                         WithLogdata = ctx.WithLogdata
                     };
@@ -297,7 +291,7 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                         // ctx.End.
                         if (ctxLogValues.End != ctx.End)
                         {
-                            ctxLogValues.Start = ctxLogValues.End.AddDays(0);
+                            ctxLogValues.Start = ctxLogValues.End;
                             ctxLogValues.End = ctxLogValues.End.AddDays(1);
                             if (ctxLogValues.End > ctx.End)
                             {
@@ -450,27 +444,27 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
             foreach (var nameSpace in nameSpaceList)
                 ns.AddNamespace(nameSpace.prefix, nameSpace.targetNamespace);
 
-            (XDocument, AdapterError) connectAdapter = (null, null);
+            (XDocument, AdapterError) readout = (null, null);
 
             // The loop runs exactly once, so a failed readout is not retried.
             for (int rep = 0; rep < 1; ++rep)
             {
-                connectAdapter = await Task<(XDocument, AdapterError)>.Run(() => { return DoReadOut(ctx, ct); });
+                readout = await Task<(XDocument, AdapterError)>.Run(() => { return DoReadOut(ctx, ct); });
 
-                if (null == connectAdapter.Item2)
+                if (null == readout.Item2)
                     break;
             }
 
             // A failed readout returns its error, which aborts the whole log read; an empty one
             // returns an empty list.
-            if (null != connectAdapter.Item2 || null == connectAdapter.Item1)
-                return (logs, connectAdapter.Item2);
+            if (null != readout.Item2 || null == readout.Item1)
+                return (logs, readout.Item2);
 
-            var nodeTime = connectAdapter.Item1.XPathSelectElements("//ar:LogEntry", ns);
-            int count = nodeTime.Count();
+            var logEntries = readout.Item1.XPathSelectElements("//ar:LogEntry", ns);
+            int count = logEntries.Count();
 
             if (0 < count)
-                logs.Add(connectAdapter.Item1);
+                logs.Add(readout.Item1);
 
             // all entries of the period have been delivered
             if (count < _maxLimitForLog)
@@ -482,12 +476,12 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                 AnalysisProfile = ctx.AnalysisProfile,
                 BillingPeriod = ctx.BillingPeriod,
                 Contract = ctx.Contract,
-                End = ctx.End.AddDays(0)
+                End = ctx.End
             };
 
             // The next request starts at the timestamp of the last delivered entry. Entries
             // carrying exactly that timestamp may therefore be delivered twice.
-            string dateTime = nodeTime.Last().XPathSelectElement("ar:LogEvent/ar:timestamp", ns).Value;
+            string dateTime = logEntries.Last().XPathSelectElement("ar:LogEvent/ar:timestamp", ns).Value;
 
             // An unparseable timestamp ends the paging quietly and returns only what has been read
             // so far.
@@ -734,9 +728,9 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
         /// </summary>
         /// <param name="ct"></param>
         /// <returns></returns>
-        private string GetRequestUri(ContractInfo ct)
+        private string GetRequestUri(ContractInfo contract)
         {
-            return string.Format(_usageDict[eRequestType.currentRegisterValues], ct.Description);
+            return string.Format(_usageDict[eRequestType.currentRegisterValues], contract.Description);
         }
     }
 }

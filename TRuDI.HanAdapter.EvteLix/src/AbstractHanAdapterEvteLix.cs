@@ -171,10 +171,10 @@ namespace TRuDI.HanAdapter.EvteLix
                     // save the POC returned
                     poc = response.Headers.Location.ToString();
 
-                    if (!ExctractUserId(poc))
+                    if (!ExtractUserId(poc))
                     {
                         error = new AdapterError(ErrorType.Other, "UserID not found");
-                    };
+                    }
                 }
             }
             catch (TimeoutException ex)
@@ -378,9 +378,9 @@ namespace TRuDI.HanAdapter.EvteLix
                         _logger.WarnFormat($"Connect failed to {uri} with statuscode {response.StatusCode} and msg: {msg}");
                     }
                     var maxTimeToWait = 222;
-                    if (Convert.ToInt32(Math.Abs(_defaultTimeOut.TotalMilliseconds) / 1d) < maxTimeToWait)
+                    if (Convert.ToInt32(Math.Abs(_defaultTimeOut.TotalMilliseconds)) < maxTimeToWait)
                     {
-                        maxTimeToWait = Convert.ToInt32(Math.Abs(_defaultTimeOut.TotalMilliseconds) / 1d);
+                        maxTimeToWait = Convert.ToInt32(Math.Abs(_defaultTimeOut.TotalMilliseconds));
                     }
                     _logger.WarnFormat($"Connect failed to {uri}. Try again in {maxTimeToWait} ms ...");
                     await Task.Delay(maxTimeToWait, ct);
@@ -477,7 +477,7 @@ namespace TRuDI.HanAdapter.EvteLix
             return new AdapterError(ErrorType.Other, ex.Message);
         }
 
-        private bool ExctractUserId(string url)
+        private bool ExtractUserId(string url)
         {
             bool result = false;
             try

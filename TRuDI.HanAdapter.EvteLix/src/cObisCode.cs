@@ -139,13 +139,13 @@ namespace TRuDI.HanAdapter.EvteLix
       var m2 = r2.Match(strObisCode);
       if (m2.Success && m2.Captures.Count == 1)
       {
-        var tmp = m2.Value;
-        _groupA = Convert.ToByte(tmp.Substring(0, 2), 16);
-        _groupB = Convert.ToByte(tmp.Substring(2, 2), 16);
-        _groupC = Convert.ToByte(tmp.Substring(4, 2), 16);
-        _groupD = Convert.ToByte(tmp.Substring(6, 2), 16);
-        _groupE = Convert.ToByte(tmp.Substring(8, 2), 16);
-        _groupF = Convert.ToByte(tmp.Substring(10, 2), 16);
+        var hex = m2.Value;
+        _groupA = Convert.ToByte(hex.Substring(0, 2), 16);
+        _groupB = Convert.ToByte(hex.Substring(2, 2), 16);
+        _groupC = Convert.ToByte(hex.Substring(4, 2), 16);
+        _groupD = Convert.ToByte(hex.Substring(6, 2), 16);
+        _groupE = Convert.ToByte(hex.Substring(8, 2), 16);
+        _groupF = Convert.ToByte(hex.Substring(10, 2), 16);
         return;
       }
 
@@ -199,8 +199,8 @@ namespace TRuDI.HanAdapter.EvteLix
     /// <returns>09014d000216</returns>
     public string ToHexString()
     {
-      // Two lowercase hex digits per group, e.g. 1-0:1.8.1*255 gives 010001080 1ff without the
-      // space, always 12 characters.
+      // Two lowercase hex digits per group, e.g. 1-0:1.8.1*255 gives 0100010801ff, always 12
+      // characters.
       return
         $"{_groupA:x02}{_groupB:x02}{_groupC:x02}{_groupD:x02}{_groupE:x02}{_groupF:x02}";
     }
@@ -248,8 +248,8 @@ namespace TRuDI.HanAdapter.EvteLix
       // Equality compares the hex strings, so two codes are equal exactly when all six groups
       // match; a null argument is unequal.
       var other = c1?.ToHexString();
-      var hash = ToHexString();
-      return hash.Equals(other);
+      var own = ToHexString();
+      return own.Equals(other);
     }
 
     /// <summary>
@@ -261,9 +261,9 @@ namespace TRuDI.HanAdapter.EvteLix
     /// <seealso cref="IEqualityComparer{T}" />
     public bool Equals(cObisCode x, cObisCode y)
     {
-      var other = x.ToHexString();
-      var hash = y.ToHexString();
-      return other.Equals(hash);
+      var xHex = x.ToHexString();
+      var yHex = y.ToHexString();
+      return xHex.Equals(yHex);
     }
 
     /// <summary>
