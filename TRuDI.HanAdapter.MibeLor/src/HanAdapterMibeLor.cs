@@ -784,7 +784,7 @@ namespace TRuDI.HanAdapter.MibeLor
             var url = baseUrl + path;
             logger.Info("Sending request: {0}", url);
 
-            var request = new HttpRequestMessage(HttpMethod.Get, baseUrl + path);
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Add("Request-ID", Guid.NewGuid().ToString());
 
             HttpResponseMessage response = await client.SendAsync(request, ct);
@@ -802,13 +802,13 @@ namespace TRuDI.HanAdapter.MibeLor
             unzipped.CopyTo(m);
 
             var contentBytes = m.ToArray();
-            var encodedContent = Encoding.UTF8.GetString(contentBytes);
+            var responseText = Encoding.UTF8.GetString(contentBytes);
 
             if (!response.IsSuccessStatusCode)
             {
-                logger.Trace("Received XML response: {0}", encodedContent);
+                logger.Trace("Received XML response: {0}", responseText);
 
-                if (encodedContent == "Invalid HTTP-Header 'Device-ID' value")
+                if (responseText == "Invalid HTTP-Header 'Device-ID' value")
                 {
                     throw new AuthenticationException($"Identifikationsnummer \"{deviceId}\" wurde vom Smart Meter Gateway nicht akzeptiert.");
                 }
@@ -826,15 +826,15 @@ namespace TRuDI.HanAdapter.MibeLor
                     throw new AuthenticationException($"Bitte überprüfen Sie den verwendeten Benutzernamen und das Passwort.");
                 }
 
-                if (encodedContent.Contains("timeout"))
+                if (responseText.Contains("timeout"))
                 {
                     throw new Exception($"Das Gerät hat innerhalb der vorgesehenen Zeit nicht reagiert.");
                 }
 
-                LogResponseContent(path, encodedContent);
+                LogResponseContent(path, responseText);
 
 
-                throw new DeviceErrorException(string.IsNullOrWhiteSpace(response.ReasonPhrase) ? response.StatusCode.ToString() : $"{response.StatusCode} {response.ReasonPhrase}", encodedContent, url);
+                throw new DeviceErrorException(string.IsNullOrWhiteSpace(response.ReasonPhrase) ? response.StatusCode.ToString() : $"{response.StatusCode} {response.ReasonPhrase}", responseText, url);
             }
 
             string decodedContent;
@@ -844,16 +844,16 @@ namespace TRuDI.HanAdapter.MibeLor
                 var utf8Bytes = Encoding.Convert(Encoding.GetEncoding(1252), Encoding.UTF8, contentBytes);
                 decodedContent = Encoding.UTF8.GetString(utf8Bytes);
                 LogResponseContent(path, decodedContent);
-                var doc1 = XmlParser.Parse(decodedContent);
-                logger.Trace("Received XML response: {0}", doc1);
-                return (doc1, contentBytes, sig);
+                var convertedDoc = XmlParser.Parse(decodedContent);
+                logger.Trace("Received XML response: {0}", convertedDoc);
+                return (convertedDoc, contentBytes, sig);
             }
 
             decodedContent = Encoding.UTF8.GetString(contentBytes);
             LogResponseContent(path, decodedContent);
-            var docC = XmlParser.Parse(decodedContent);
-            logger.Trace("Received XML response: {0}", docC);
-            return (docC, contentBytes, sig);
+            var doc = XmlParser.Parse(decodedContent);
+            logger.Trace("Received XML response: {0}", doc);
+            return (doc, contentBytes, sig);
         }
 
         private static byte[] GetObisBytes(string obis)
