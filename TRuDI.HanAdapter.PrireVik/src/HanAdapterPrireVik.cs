@@ -1053,9 +1053,9 @@ public class HanAdapterPrireVik : IHanAdapter
 
     private async Task<string> SendWithRetry(string requestPath, bool isCosemObject = true)
     {
-        var i = 4;
+        var attemptsLeft = 4;
         string content = null;
-        while (i > 0)
+        while (attemptsLeft > 0)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -1075,7 +1075,7 @@ public class HanAdapterPrireVik : IHanAdapter
 
                 if (response.StatusCode.Equals(HttpStatusCode.Unauthorized))
                 {
-                    i -= 1;
+                    attemptsLeft -= 1;
                     if (pkcs12Data != null)
                     {
                         await this.Reconnect();
@@ -1109,7 +1109,7 @@ public class HanAdapterPrireVik : IHanAdapter
 
                     logger.Debug("Response from SMGW: {0}, {1}", loginResponse.StatusCode,
                         loginResponse.ReasonPhrase);
-                    if (handler.CookieContainer.Count == 1 && i == 0)
+                    if (handler.CookieContainer.Count == 1 && attemptsLeft == 0)
                     {
                         throw new System.Security.Authentication.AuthenticationException(
                             "Authentication Failed.");
@@ -1131,8 +1131,8 @@ public class HanAdapterPrireVik : IHanAdapter
 
                 logger.Warn("Repeate request due to HTTP timeout");
 
-                i -= 1;
-                if (i == 0)
+                attemptsLeft -= 1;
+                if (attemptsLeft == 0)
                 {
                     throw;
                 }
@@ -1146,8 +1146,8 @@ public class HanAdapterPrireVik : IHanAdapter
             catch (Exception ex)
             {
                 logger.ErrorException("Exception during HTTP request: {0}", ex, ex.Message);
-                i -= 1;
-                if (i == 0)
+                attemptsLeft -= 1;
+                if (attemptsLeft == 0)
                 {
                     throw;
                 }
