@@ -153,8 +153,8 @@ namespace TRuDI.HanAdapter.EvteLix
                     }
 
                     handler.Credentials = new NetworkCredential(user, password);
-                    var dam = new DigestAuthMessageHandler(handler, user, password);
-                    httpClient = new HttpClient(dam);
+                    var digestAuthHandler = new DigestAuthMessageHandler(handler, user, password);
+                    httpClient = new HttpClient(digestAuthHandler);
                 }
                 handler.ServerCertificateCustomValidationCallback += 
                     (request, cert, chain, policyErrors) =>

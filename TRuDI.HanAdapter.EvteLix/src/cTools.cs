@@ -10,9 +10,7 @@ namespace TRuDI.HanAdapter.EvteLix
     public static DateTime UnixTimeStampToDateTime(double unixTimeStamp)
     {
       // The epoch is fixed as UTC so ToLocalTime converts from UTC, not from the machine's zone.
-      var dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-      dateTime = dateTime.AddSeconds(unixTimeStamp).ToLocalTime();
-      return dateTime;
+      return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(unixTimeStamp).ToLocalTime();
     }
   }
 }
