@@ -23,7 +23,7 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
         /// This is the page size at which a log response counts as truncated and triggers a
         /// follow-up request.
         /// </summary>
-        private const int _maxLimitForLog = 1500;
+        private const int _maxLimitForLog = MAX_LOGENTRIES_PER_READOUT;
 
         // Create request for Data, Userinfo, Current register values, Smgwinfo
         private enum eRequestType
