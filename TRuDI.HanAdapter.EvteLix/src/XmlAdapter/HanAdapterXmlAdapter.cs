@@ -218,7 +218,7 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                     (XDocument, AdapterError) readout = (null, null);
                     for (int rep = 0; rep < 1; ++rep)
                     {
-                        readout = await Task<(XDocument, AdapterError)>.Run(() => { return DoReadOut(ctxMeterValues, ct); });
+                        readout = await Task.Run(() => DoReadOut(ctxMeterValues, ct));
 
                         if ( null == readout.Item2)
                         {
@@ -270,7 +270,7 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
                     int count = 0;
                     while (ctxLogValues.End <= ctx.End && !ct.IsCancellationRequested)
                     {
-                        var resultResponse = await Task<(List<XDocument>, AdapterError)>.Run(() => { return ReadLogData(ctxLogValues, ct, null); });
+                        var resultResponse = await Task.Run(() => ReadLogData(ctxLogValues, ct, null));
 
                         // Any per-day failure aborts the whole load; logs already read are
                         // discarded, and the outer catch reports LoadData failed.
@@ -449,7 +449,7 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
             // The loop runs exactly once, so a failed readout is not retried.
             for (int rep = 0; rep < 1; ++rep)
             {
-                readout = await Task<(XDocument, AdapterError)>.Run(() => { return DoReadOut(ctx, ct); });
+                readout = await Task.Run(() => DoReadOut(ctx, ct));
 
                 if (null == readout.Item2)
                     break;
@@ -502,7 +502,7 @@ namespace TRuDI.HanAdapter.EvteLix.XmlAdapter
 
             // The recursion depth grows by one for each full page. lastLogEntry carries this
             // page's start time forward so the next level can apply the progress check above.
-            var resultResponse = await Task<(List<XDocument>, AdapterError)>.Run(() => { return ReadLogData(ctxLogValues, ct, startDateTime); });
+            var resultResponse = await Task.Run(() => ReadLogData(ctxLogValues, ct, startDateTime));
 
             if (null != resultResponse.Item1 && 0 < resultResponse.Item1.Count)
             {
